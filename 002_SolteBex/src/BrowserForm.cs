@@ -744,7 +744,7 @@ namespace SolteBex
 
             switch (LinkRules.Navigation(uri, tab.InFlow, isRedirected, backOrForward, e.IsUserInitiated))
             {
-                case LinkAction.WorkHere:
+                case LinkAction.Here:
                     {
                         // A clearnet page remembers the Syteto site that names it.
                         string naming = Addresses.HostOf(uri);
@@ -752,11 +752,11 @@ namespace SolteBex
                         else if (Forward.Names.TryGetValue(naming, out string global)) tab.LastOurs = global;
                         break;
                     }
-                case LinkAction.KeepTogether:
+                case LinkAction.HereInFlow:
                     if (!tab.InFlow) tab.FlowFrom = tab.LastOurs;
                     tab.InFlow = true;
                     break;
-                case LinkAction.LeaveTheApp:
+                case LinkAction.Outside:
                     e.Cancel = true;
                     Outside(uri);
                     // A popup that never reached an http page has nothing of its own to show once
@@ -764,7 +764,7 @@ namespace SolteBex
                     if (tab.Popup && !tab.Source.StartsWith("http", StringComparison.Ordinal))
                         BeginInvoke(new Action(() => CloseTab(tab)));
                     break;
-                case LinkAction.Ignore:
+                case LinkAction.Block:
                     e.Cancel = true;
                     break;
             }
@@ -805,16 +805,16 @@ namespace SolteBex
                 BeginInvoke(new Action(() => HereOrOutside(engine, () => tab.Core?.Navigate(engine))));
                 return;
             }
-            if (LinkRules.Navigation(e.Uri, tab.InFlow, false, false, e.IsUserInitiated) == LinkAction.LeaveTheApp)
+            if (LinkRules.Navigation(e.Uri, tab.InFlow, false, false, e.IsUserInitiated) == LinkAction.Outside)
                 Outside(e.Uri);
         }
 
         private async void OnNewWindow(Tab tab, CoreWebView2NewWindowRequestedEventArgs e)
         {
             LinkAction action = LinkRules.NewWindow(e.Uri, tab.InFlow, e.IsUserInitiated);
-            if (action == LinkAction.LeaveTheApp) Outside(e.Uri);
+            if (action == LinkAction.Outside) Outside(e.Uri);
             // Marking the request handled without setting NewWindow means no window opens at all.
-            if (action == LinkAction.LeaveTheApp || action == LinkAction.Ignore) { e.Handled = true; return; }
+            if (action == LinkAction.Outside || action == LinkAction.Block) { e.Handled = true; return; }
 
             // NewTab awaits the engine, so the event is deferred until the new tab's CoreWebView2
             // can be handed back as NewWindow.
@@ -823,7 +823,7 @@ namespace SolteBex
             {
                 var t = await NewTab(null, true, tab, true);
                 if (t == null) return;
-                t.InFlow = action == LinkAction.KeepTogether;
+                t.InFlow = action == LinkAction.HereInFlow;
                 // A popup opened from inside a flow keeps that flow's origin; otherwise the
                 // opener's Syteto site becomes the origin.
                 if (t.InFlow) t.FlowFrom = tab.InFlow ? tab.FlowFrom : tab.LastOurs;
@@ -914,7 +914,7 @@ namespace SolteBex
                         string host = Addresses.HostOf(requested);
                         // "nopat" only when the host has a Syteto ending, the list has arrived
                         // and has no entry for it. Every other failure is "network".
-                        bool registered = PatNames.IsPat(host) && Zones.Zone != null && Zones.Lookup(host) == null;
+                        bool registered = PatNames.IsPat(host) && Zones.Zone != null && Zones.Record(host) == null;
                         ShowError(tab, registered ? "nopat" : "network", requested, e.WebErrorStatus.ToString());
                         break;
                 }
@@ -1009,7 +1009,7 @@ namespace SolteBex
             string alone = non.ToLowerInvariant().TrimEnd('/');
             // The name is compared lowercase and without a trailing slash: "Garden/" is looked up
             // as "garden".
-            if (Fennec.On && Fennec.Known.Contains(alone) && Zones.Lookup(alone) == null)
+            if (Fennec.On && Fennec.Known.Contains(alone) && Zones.Record(alone) == null)
             { OpenFennec("fp://" + alone + "/"); return; }
 
             string own = Addresses.Page(text);
