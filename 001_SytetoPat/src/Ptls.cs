@@ -388,7 +388,14 @@ namespace Syteto.Pat
                     catch (Exception e) when (e is IOException || e is SocketException) { Status(engine, 502); return; }
                     // Only a 101 answering a request that asked to upgrade hands the connection
                     // over. After that the loop never resumes.
-                    if (ex.Status == 101 && r.Upgrade != null) { Switch(engine, reader, ex); return; }
+                    if (ex.Status == 101 && r.Upgrade != null)
+                    {
+                        // The engine hears of the switch first, with the gateway's own fields.
+                        Write(engine, $"HTTP/1.1 101 Switching Protocols\r\nconnection: upgrade\r\nupgrade: {r.Upgrade}\r\n"
+                            + string.Concat(ex.Fields.Where(f => !Hop.Contains(f.Key) && !f.Key.StartsWith(":", StringComparison.Ordinal))
+                                .Select(f => f.Key + ": " + f.Value + "\r\n")) + "\r\n");
+                        Switch(engine, reader, ex); return;
+                    }
                     Respond2(engine, r.Method, ex, r.Close);
                     // The next request's head is read only on a kept-alive connection.
                     if (r.Close) return;

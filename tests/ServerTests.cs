@@ -1,0 +1,212 @@
+using System;
+using System.IO;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Pkcs;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
+using Syteto.Pat;
+using Xunit;
+
+namespace Syteto.Tests
+{
+    // The zone, the update check and the gateway bridge against the stand-in servers, which
+    // `bash stubs/servers.sh` starts.
+    public class ServerTests
+    {
+        private const string ZoneUrl = "https://zone.example/v1/zone";
+        private static readonly X509Certificate2 Local = MakeLocal();
+
+        [Fact]
+        public void RefreshKeepsTheZoneAndLearnsItsEndings()
+        {
+            var folder = Folder();
+            var store = new PatZoneStore(folder, ZoneUrl);
+            Assert.True(store.Refresh());
+            Assert.True(store.Zone.Names["hosted.pat"].Hosted);
+            Assert.Equal(32, store.Zone.Ptls[0].Length);
+            Assert.Contains("nova", PatNames.Endings());
+            Assert.True(store.LastChecked > DateTime.UtcNow.AddMinutes(-1));
+            Assert.Equal(store.Zone.Serial, new PatZoneStore(folder, ZoneUrl).Zone.Serial);
+        }
+
+        [Fact]
+        public void RefreshFailsWhenTheServerAnswersAnError()
+        {
+            var store = new PatZoneStore(Folder(), "https://zone.example/v1/none");
+            Assert.False(store.Refresh());
+            Assert.Null(store.Zone);
+            Assert.Equal(DateTime.MinValue, store.LastChecked);
+        }
+
+        [Fact]
+        public void UpdateCheckFindsANewerVersion()
+        {
+            var newer = Updates.Check("0.13.1");
+            Assert.True(Updates.IsNewer(newer.Version, "0.13.1"));
+            Assert.StartsWith("https://homepage.example/", newer.Url);
+            Assert.Null(Updates.Check("99.0"));
+        }
+
+        [Fact]
+        public void HostedPageComesThroughTheSecureBridge()
+        {
+            var answer = Connect(Zone(Folder()), "/");
+            Assert.Equal(200, answer.Status);
+            Assert.Contains("<title>Hosted</title>", Encoding.UTF8.GetString(answer.Body));
+        }
+
+        [Fact]
+        public void UpgradedStreamCarriesBytesBothWays()
+        {
+            using (var proxy = new PatProxy(Zone(Folder()), Local).Start())
+            using (var tls = Tunnel(proxy))
+            {
+                Send(tls, "GET /echo HTTP/1.1\r\nHost: hosted.pat\r\nConnection: Upgrade\r\nUpgrade: echo\r\n\r\n");
+                Assert.StartsWith("HTTP/1.1 101", Head(tls));
+                Send(tls, "ping\r\n\r\n");
+                Assert.Equal("ping\r\n\r\n", Head(tls));
+            }
+        }
+
+        [Fact]
+        public void BigUploadGoesOnItsOwnSessionAsTheGatewayMakesRoom()
+        {
+            using (var proxy = new PatProxy(Zone(Folder()), Local).Start())
+            using (var tls = Tunnel(proxy))
+            {
+                Send(tls, "POST / HTTP/1.1\r\nHost: hosted.pat\r\nContent-Length: 600000\r\nConnection: close\r\n\r\n");
+                tls.Write(new byte[600000], 0, 600000);
+                Assert.Equal(200, PatHttp.Read(ReadAll(tls)).Status);
+                Assert.NotNull(proxy.Gateways.Own);
+            }
+        }
+
+        [Fact]
+        public void HostedPageComesThroughThePlainBridge()
+        {
+            using (var proxy = new PatProxy(Zone(Folder()), Local).Start())
+            using (var client = new TcpClient("127.0.0.1", proxy.Port))
+            {
+                Send(client.GetStream(), "GET http://hosted.pat/ HTTP/1.1\r\nHost: hosted.pat\r\n\r\n");
+                var answer = PatHttp.Read(ReadAll(client.GetStream()));
+                Assert.Equal(200, answer.Status);
+                Assert.Contains("<title>Hosted</title>", Encoding.UTF8.GetString(answer.Body));
+            }
+        }
+
+        [Fact]
+        public void EarlyRequestRefusedIsSentAgain()
+        {
+            var answer = Connect(Zone(Folder()), "/late.html");
+            Assert.Equal(200, answer.Status);
+            Assert.Contains("<title>Late</title>", Encoding.UTF8.GetString(answer.Body));
+        }
+
+        [Fact]
+        public void SessionThatDiesIsTriedOnceMore()
+        {
+            var answer = Connect(Zone(Folder()), "/drop.html?" + Guid.NewGuid().ToString("N"));
+            Assert.Equal(200, answer.Status);
+            Assert.Contains("<title>Dropped once</title>", Encoding.UTF8.GetString(answer.Body));
+        }
+
+        [Fact]
+        public void GatewayWithAnotherKeyIsAnswered502()
+        {
+            string folder = Folder(), other = Folder();
+            var store = Zone(folder);
+            var key = new byte[32];
+            new Random().NextBytes(key);
+            Directory.CreateDirectory(other);
+            File.WriteAllText(Path.Combine(other, "zone.json"), File.ReadAllText(Path.Combine(folder, "zone.json"))
+                .Replace(Convert.ToBase64String(store.Zone.Ptls[0]), Convert.ToBase64String(key)));
+            Assert.Equal(502, Connect(new PatZoneStore(other, ZoneUrl), "/").Status);
+        }
+
+        private static string Folder() { return Path.Combine(Path.GetTempPath(), "syteto-tests-" + Guid.NewGuid().ToString("N")); }
+
+        private static PatZoneStore Zone(string folder)
+        {
+            var store = new PatZoneStore(folder, ZoneUrl);
+            Assert.True(store.Refresh());
+            return store;
+        }
+
+        // A GET for hosted.pat through the proxy's CONNECT, as the engine sends it.
+        private static PatHttp.Response Connect(PatZoneStore zone, string path)
+        {
+            using (var proxy = new PatProxy(zone, Local).Start())
+            using (var tls = Tunnel(proxy))
+            {
+                Send(tls, "GET " + path + " HTTP/1.1\r\nHost: hosted.pat\r\nConnection: close\r\n\r\n");
+                return PatHttp.Read(ReadAll(tls));
+            }
+        }
+
+        private static SslStream Tunnel(PatProxy proxy)
+        {
+            var net = new TcpClient("127.0.0.1", proxy.Port).GetStream();
+            Send(net, "CONNECT hosted.pat:443 HTTP/1.1\r\nHost: hosted.pat:443\r\n\r\n");
+            Assert.StartsWith("HTTP/1.1 200", Head(net));
+            var tls = new SslStream(net, false, (s, c, chain, errors) => true);
+            tls.AuthenticateAsClient("hosted.pat");
+            return tls;
+        }
+
+        private static string Head(Stream s)
+        {
+            var head = "";
+            while (!head.EndsWith("\r\n\r\n"))
+            {
+                var b = s.ReadByte();
+                if (b < 0) throw new EndOfStreamException();
+                head += (char)b;
+            }
+            return head;
+        }
+
+        private static void Send(Stream s, string text)
+        {
+            var b = Encoding.ASCII.GetBytes(text);
+            s.Write(b, 0, b.Length);
+            s.Flush();
+        }
+
+        private static byte[] ReadAll(Stream s)
+        {
+            var all = new MemoryStream();
+            s.CopyTo(all);
+            return all.ToArray();
+        }
+
+        // This computer's own certificate for the bridge, as the browser makes it.
+        private static X509Certificate2 MakeLocal()
+        {
+            var keys = new RsaKeyPairGenerator();
+            keys.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
+            var pair = keys.GenerateKeyPair();
+            var name = new X509Name("CN=local");
+            var maker = new X509V3CertificateGenerator();
+            maker.SetSerialNumber(BigInteger.One);
+            maker.SetIssuerDN(name);
+            maker.SetSubjectDN(name);
+            maker.SetNotBefore(DateTime.UtcNow.AddDays(-1));
+            maker.SetNotAfter(DateTime.UtcNow.AddDays(1));
+            maker.SetPublicKey(pair.Public);
+            var store = new Pkcs12StoreBuilder().Build();
+            store.SetKeyEntry("local", new AsymmetricKeyEntry(pair.Private),
+                new[] { new X509CertificateEntry(maker.Generate(new Asn1SignatureFactory("SHA256WITHRSA", pair.Private))) });
+            var pfx = new MemoryStream();
+            store.Save(pfx, "local".ToCharArray(), new SecureRandom());
+            return new X509Certificate2(pfx.ToArray(), "local", X509KeyStorageFlags.Exportable);
+        }
+    }
+}
