@@ -26,3 +26,8 @@ if ! listening 127.0.0.5 443; then
 fi
 
 # --- Fennec relay: started here by the Fennec stand-in's own lines (below this mark) ---
+if ! listening 127.0.0.1 7717; then
+    nohup python3 "$here/fennec/relay.py" </dev/null >/tmp/stub-fennec-relay.log 2>&1 &
+    for i in $(seq 25); do listening 127.0.0.1 7717 && break; sleep 0.2; done
+    listening 127.0.0.1 7717 || { cat /tmp/stub-fennec-relay.log; exit 1; }
+fi

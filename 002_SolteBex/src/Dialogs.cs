@@ -181,7 +181,7 @@ namespace SolteBex {
             body.Controls.Add(fennecStatus);
             // The status is read off the UI thread and handed back through BeginInvoke, unless the
             // dialog is already disposed.
-            Task.Run<string>(delegate { return Fennec.Status(); }).ContinueWith(delegate(Task<string> t) { if (!f.IsDisposed) f.BeginInvoke((Action) delegate { fennecStatus.Text = t.Result; }); });
+            f.Load += delegate { Task.Run<string>(delegate { return Fennec.Status(); }).ContinueWith(delegate(Task<string> t) { if (!f.IsDisposed) f.BeginInvoke((Action) delegate { fennecStatus.Text = t.Result; }); }); };
 
             body.Controls.Add(Heading("Browsing data"));
             Button clear = Flat("Clear history, cookies and site data", false);
