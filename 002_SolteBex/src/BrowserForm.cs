@@ -245,17 +245,20 @@ namespace SolteBex
         {
             base.OnHandleCreated(e);
             C.DarkTitleBar(Handle, C.Surface);
+            // Mono's Windows Forms has no DeviceDpi or DpiChanged, so only Windows follows the monitor.
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT) FollowDpi();
+        }
+
+        private void FollowDpi()
+        {
             // Moved to a monitor of a different scale: WebView2 follows on its own, so
             // the chrome has to be measured again.
             float now = DeviceDpi / 96f;
             if (Math.Abs(now - C.Scale) > 0.01f) { C.Scale = now; Rescale(); }
-        }
-
-        protected override void OnDpiChanged(DpiChangedEventArgs e)
-        {
-            base.OnDpiChanged(e);
-            C.Scale = e.DeviceDpiNew / 96f;
-            Rescale();
+            // The handler closes over a local, so it lands in a class of its own: Mono can't load a
+            // BrowserForm method that names DpiChangedEventArgs, and its stack traces load them all.
+            var form = this;
+            DpiChanged += (s, e) => { C.Scale = e.DeviceDpiNew / 96f; form.Rescale(); };
         }
 
         protected override async void OnLoad(EventArgs e)

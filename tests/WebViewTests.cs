@@ -1,0 +1,70 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using Microsoft.Web.WebView2.WinForms;
+using SolteBex;
+using Xunit;
+
+namespace Syteto.Tests
+{
+    // The browser's pages through the WebView2 stand-in (stubs/WebView2) and the stand-in servers,
+    // which `bash stubs/servers.sh` starts.
+    public class WebViewTests
+    {
+        [Fact]
+        public void APatSiteLoadsAndABrokenChainGetsTheCertificatePage()
+        {
+            // The browser keeps its files under the user's data folder: a fresh one here.
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "soltebex-webview-" + Guid.NewGuid().ToString("N")));
+            var before = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            try
+            {
+                using (var form = new BrowserForm(new string[0]))
+                {
+                    form.Show();
+                    WebView2 view = null;
+                    Until(() => form.Zones.Zone != null && (view = Views(form).FirstOrDefault(v => v.CoreWebView2 != null)) != null);
+
+                    form.OpenHere("https://lumen.crest/");
+                    Until(() => form.Store.History.Any(v => v.Url == "https://lumen.crest/"));
+                    Assert.Equal("Lumen", form.Store.History[0].Title);
+
+                    // broken.pat's chain ends at a root the browser doesn't hold, so the certificate
+                    // page stands in its place and no visit is kept.
+                    form.OpenHere("https://broken.pat/");
+                    Until(() => Shown(view).Contains("identity didn't check out"));
+                    Assert.DoesNotContain(form.Store.History, v => v.Url.Contains("broken.pat"));
+                }
+            }
+            finally { SynchronizationContext.SetSynchronizationContext(before); }
+        }
+
+        private static IEnumerable<WebView2> Views(Control parent) =>
+            parent.Controls.Cast<Control>().SelectMany(c => c is WebView2 v ? new[] { v } : Views(c));
+
+        // The page the engine shows from a string (the error pages) comes as a data address.
+        private static string Shown(WebView2 view)
+        {
+            string source = view.CoreWebView2.Source;
+            return source.StartsWith("data:text/html;charset=utf-8;base64,")
+                ? Encoding.UTF8.GetString(Convert.FromBase64String(source.Substring(source.IndexOf(',') + 1))) : "";
+        }
+
+        private static void Until(Func<bool> done)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!done() && clock.Elapsed < TimeSpan.FromSeconds(30))
+            {
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+            Assert.True(done());
+        }
+    }
+}
