@@ -9,7 +9,7 @@ here="$(cd "$(dirname "$0")" && pwd)"
 listening() { (exec 3<>"/dev/tcp/$1/$2") 2>/dev/null; }
 
 for line in "127.0.0.2 zone.example homepage.example" "127.0.0.3 lumen.crest" "127.0.0.4 broken.pat" \
-    "127.0.0.6 clearnet-stand-in.net"; do
+    "127.0.0.6 clearnet-stand-in.net pay.clearnet-stand-in.net"; do
     grep -qxF "$line" /etc/hosts || echo "$line" >> /etc/hosts
 done
 

@@ -5,6 +5,6 @@
 set -e
 top="$(cd "$(dirname "$0")/.." && pwd)"
 dotnet build "$top/002_SolteBex/SolteBex.csproj" -nologo -v q
-[ -f "$top/stubs/servers.sh" ] && bash "$top/stubs/servers.sh"
+bash "$top/stubs/servers.sh"
 exe="$top/002_SolteBex/bin/Debug/net48/SolteBex.exe"
 if [ -z "$DISPLAY" ]; then exec xvfb-run -a mono "$exe" "$@"; else exec mono "$exe" "$@"; fi

@@ -99,14 +99,16 @@ namespace Syteto.Stubs
             var host = lines.Where(l => l.StartsWith("host:", StringComparison.OrdinalIgnoreCase))
                 .Select(l => l.Substring(5).Trim().Split(':')[0].ToLowerInvariant()).FirstOrDefault() ?? "";
             var (status, type, body) = request.Length == 3 ? Answer(host, request[1]) : (400, "text/plain", new byte[0]);
-            var reply = Encoding.ASCII.GetBytes($"HTTP/1.1 {status} {(status == 200 ? "OK" : status == 404 ? "Not Found" : "Bad Request")}\r\n" +
-                $"Content-Type: {type}\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n");
+            // A 302 carries its Location where other answers carry their type.
+            var reply = Encoding.ASCII.GetBytes($"HTTP/1.1 {status} {(status == 200 ? "OK" : status == 302 ? "Found" : status == 404 ? "Not Found" : "Bad Request")}\r\n" +
+                $"{(status == 302 ? "Location" : "Content-Type")}: {type}\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n");
             stream.Write(reply, 0, reply.Length);
             if (request[0] != "HEAD") stream.Write(body, 0, body.Length);
             stream.Flush();
         }
 
-        // What a host has at a path: the zone and the update answer, else a file of its pages.
+        // What a host has at a path: the zone and the update answer, else a file of its pages; a
+        // file named <page>.302 sends the browser on to the address it holds.
         public static (int Status, string Type, byte[] Body) Answer(string host, string path)
         {
             path = path.Split('?')[0];
@@ -114,6 +116,7 @@ namespace Syteto.Stubs
             if (host == "homepage.example" && path == "/v1/latest") return File200(Path.Combine(Here, "data", "latest.json"));
             var pages = Path.Combine(Here, "pages");
             var file = Path.GetFullPath(Path.Combine(pages, host, path == "/" ? "index.html" : path.TrimStart('/')));
+            if (file.StartsWith(pages + "/") && File.Exists(file + ".302")) return (302, File.ReadAllText(file + ".302").Trim(), new byte[0]);
             if (host.Length == 0 || !file.StartsWith(pages + "/") || !File.Exists(file))
                 return (404, "text/html; charset=utf-8", Encoding.UTF8.GetBytes("<html><head><title>Not found</title></head><body><p>Nothing at " + WebUtility.HtmlEncode(path) + "</p></body></html>"));
             return File200(file);
