@@ -221,9 +221,11 @@ static int dial(const char *ip, int wait_ms)
     int fd = socket(AF_INET, SOCK_STREAM, 0);
     fcntl(fd, F_SETFL, O_NONBLOCK);
     struct pollfd p = { fd, POLLOUT, 0 };
-    int err = 0; socklen_t el = sizeof err;
-    if ((connect(fd, (struct sockaddr *)&a, sizeof a) && errno != EINPROGRESS) || poll(&p, 1, 1000) != 1
-        || getsockopt(fd, SOL_SOCKET, SO_ERROR, &err, &el) || err) { close(fd); return -1; }
+    int err = 0, ready = 0; socklen_t el = sizeof err;
+    /* Mono stops threads with signals for its garbage collector, which cuts poll and recv short: they go on. */
+    if (!connect(fd, (struct sockaddr *)&a, sizeof a) || errno == EINPROGRESS)
+        while ((ready = poll(&p, 1, 1000)) < 0 && errno == EINTR) {}
+    if (ready != 1 || getsockopt(fd, SOL_SOCKET, SO_ERROR, &err, &el) || err) { close(fd); return -1; }
     fcntl(fd, F_SETFL, 0);
     struct timeval tv = { wait_ms / 1000, wait_ms % 1000 * 1000 };
     setsockopt(fd, SOL_SOCKET, SO_RCVTIMEO, &tv, sizeof tv);
@@ -255,7 +257,8 @@ static int ask(const char *targets, const char *method, const char *path, const 
     int sent = send(fd, q.p, q.n, MSG_NOSIGNAL) == (ssize_t)q.n;
     free(q.p);
     buf a = { 0 }; char chunk[8192]; ssize_t got;
-    while (sent && (got = recv(fd, chunk, sizeof chunk, 0)) > 0) put(&a, chunk, got);
+    while (sent && ((got = recv(fd, chunk, sizeof chunk, 0)) > 0 || (got < 0 && errno == EINTR)))
+        if (got > 0) put(&a, chunk, got);
     close(fd);
     char *end = a.p ? strstr(a.p, "\r\n\r\n") : NULL;
     if (!sent || !end || got < 0 || sscanf(a.p, "HTTP/%*s %d", &r->status) != 1) { free(a.p); return 2; }
