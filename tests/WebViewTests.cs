@@ -30,6 +30,9 @@ namespace Syteto.Tests
                     form.Show();
                     WebView2 view = null;
                     Until(() => form.Zones.Zone != null && (view = Views(form).FirstOrDefault(v => v.CoreWebView2 != null)) != null);
+                    // The list's arrival reloads the start page, posted just after the list is in; that
+                    // runs first, or it would take the place of the page asked for next.
+                    Pump(TimeSpan.FromMilliseconds(500));
 
                     form.OpenHere("https://lumen.crest/");
                     Until(() => form.Store.History.Any(v => v.Url == "https://lumen.crest/"));
@@ -59,12 +62,14 @@ namespace Syteto.Tests
         private static void Until(Func<bool> done)
         {
             var clock = Stopwatch.StartNew();
-            while (!done() && clock.Elapsed < TimeSpan.FromSeconds(30))
-            {
-                Application.DoEvents();
-                Thread.Sleep(20);
-            }
+            while (!done() && clock.Elapsed < TimeSpan.FromSeconds(30)) Pump(TimeSpan.FromMilliseconds(20));
             Assert.True(done());
+        }
+
+        private static void Pump(TimeSpan time)
+        {
+            var clock = Stopwatch.StartNew();
+            do { Application.DoEvents(); Thread.Sleep(10); } while (clock.Elapsed < time);
         }
     }
 }
