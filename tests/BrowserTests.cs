@@ -11,18 +11,12 @@ using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
 using SolteBex;
 using Xunit;
+using static Syteto.Tests.Shared;
 
 namespace Syteto.Tests
 {
     public class BrowserTests
     {
-        private static string Folder()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), "soltebex-tests-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            return folder;
-        }
-
         [Fact]
         public void StoreIsKeptAndReadBack()
         {

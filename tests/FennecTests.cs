@@ -25,9 +25,7 @@ namespace Syteto.Tests
         private static Process Relay()
         {
             if (Listening()) return null;
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(dir, "stubs", "fennec", "relay.py"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
-            var relay = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(dir, "stubs", "fennec", "relay.py") + "\"") { UseShellExecute = false });
+            var relay = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Shared.Top(), "stubs", "fennec", "relay.py") + "\"") { UseShellExecute = false });
             for (int i = 0; i < 50 && !Listening(); i++) Thread.Sleep(100);
             return relay;
         }

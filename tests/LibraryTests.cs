@@ -8,13 +8,15 @@ using System.Text;
 using System.Threading.Tasks;
 using Syteto.Pat;
 using Xunit;
+using static Syteto.Tests.Shared;
 
 // PatNames holds one vocabulary for the whole process, so the tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Syteto.Tests
 {
-    public class LibraryTests
+    /// <summary>What the tests share: the checkout's files, new folders, and HTTP heads on a stream.</summary>
+    internal static class Shared
     {
         /// <summary>The checkout's top folder, found from the test's output folder.</summary>
         public static string Top()
@@ -26,27 +28,55 @@ namespace Syteto.Tests
 
         public static string Pem(string name) { return File.ReadAllText(Path.Combine(Top(), "stubs", "certs", name + ".pem")); }
 
+        /// <summary>A new empty folder for a test's files.</summary>
+        public static string Folder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "syteto-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
         /// <summary>A zone store read back from a saved copy in a new folder.</summary>
         public static PatZoneStore Saved(string json)
         {
-            string folder = Path.Combine(Path.GetTempPath(), "zone-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
+            string folder = Folder();
             File.WriteAllText(Path.Combine(folder, "zone.json"), json);
             return new PatZoneStore(folder, "https://zone.invalid/v1/zone");
         }
 
+        public static void Send(Stream s, string text)
+        {
+            var b = Encoding.ASCII.GetBytes(text);
+            s.Write(b, 0, b.Length);
+            s.Flush();
+        }
+
+        /// <summary>An HTTP head, up to and with its blank line; a stream that ends first throws.</summary>
+        public static string Head(Stream s)
+        {
+            var head = new StringBuilder();
+            while (!head.ToString().EndsWith("\r\n\r\n"))
+            {
+                int b = s.ReadByte();
+                if (b < 0) throw new EndOfStreamException();
+                head.Append((char)b);
+            }
+            return head.ToString();
+        }
+    }
+
+    public class LibraryTests
+    {
         static string Ask(PatProxy proxy, string request, Action<NetworkStream> then = null)
         {
             using (var client = new TcpClient("127.0.0.1", proxy.Port))
             {
                 var stream = client.GetStream();
                 stream.ReadTimeout = 15000;
-                var bytes = Encoding.ASCII.GetBytes(request);
-                stream.Write(bytes, 0, bytes.Length);
-                var head = new StringBuilder();
-                while (!head.ToString().EndsWith("\r\n\r\n")) { int b = stream.ReadByte(); if (b < 0) break; head.Append((char)b); }
+                Send(stream, request);
+                string head = Head(stream);
                 then?.Invoke(stream);
-                return head.ToString();
+                return head;
             }
         }
 

@@ -4,16 +4,10 @@ using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using Org.BouncyCastle.Asn1.X509;
-using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Crypto.Generators;
-using Org.BouncyCastle.Crypto.Operators;
-using Org.BouncyCastle.Math;
-using Org.BouncyCastle.Pkcs;
-using Org.BouncyCastle.Security;
-using Org.BouncyCastle.X509;
+using SolteBex;
 using Syteto.Pat;
 using Xunit;
+using static Syteto.Tests.Shared;
 
 namespace Syteto.Tests
 {
@@ -22,7 +16,8 @@ namespace Syteto.Tests
     public class ServerTests
     {
         private const string ZoneUrl = "https://zone.example/v1/zone";
-        private static readonly X509Certificate2 Local = MakeLocal();
+        // This computer's own certificate for the bridge, made as the browser makes it.
+        private static readonly X509Certificate2 Local = LocalIdentity.Load(Folder());
 
         [Fact]
         public void RefreshKeepsTheZoneAndLearnsItsEndings()
@@ -125,13 +120,10 @@ namespace Syteto.Tests
             var store = Zone(folder);
             var key = new byte[32];
             new Random().NextBytes(key);
-            Directory.CreateDirectory(other);
             File.WriteAllText(Path.Combine(other, "zone.json"), File.ReadAllText(Path.Combine(folder, "zone.json"))
                 .Replace(Convert.ToBase64String(store.Zone.Ptls[0]), Convert.ToBase64String(key)));
             Assert.Equal(502, Connect(new PatZoneStore(other, ZoneUrl), "/").Status);
         }
-
-        private static string Folder() { return Path.Combine(Path.GetTempPath(), "syteto-tests-" + Guid.NewGuid().ToString("N")); }
 
         private static PatZoneStore Zone(string folder)
         {
@@ -161,52 +153,11 @@ namespace Syteto.Tests
             return tls;
         }
 
-        private static string Head(Stream s)
-        {
-            var head = "";
-            while (!head.EndsWith("\r\n\r\n"))
-            {
-                var b = s.ReadByte();
-                if (b < 0) throw new EndOfStreamException();
-                head += (char)b;
-            }
-            return head;
-        }
-
-        private static void Send(Stream s, string text)
-        {
-            var b = Encoding.ASCII.GetBytes(text);
-            s.Write(b, 0, b.Length);
-            s.Flush();
-        }
-
         private static byte[] ReadAll(Stream s)
         {
             var all = new MemoryStream();
             s.CopyTo(all);
             return all.ToArray();
-        }
-
-        // This computer's own certificate for the bridge, as the browser makes it.
-        private static X509Certificate2 MakeLocal()
-        {
-            var keys = new RsaKeyPairGenerator();
-            keys.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
-            var pair = keys.GenerateKeyPair();
-            var name = new X509Name("CN=local");
-            var maker = new X509V3CertificateGenerator();
-            maker.SetSerialNumber(BigInteger.One);
-            maker.SetIssuerDN(name);
-            maker.SetSubjectDN(name);
-            maker.SetNotBefore(DateTime.UtcNow.AddDays(-1));
-            maker.SetNotAfter(DateTime.UtcNow.AddDays(1));
-            maker.SetPublicKey(pair.Public);
-            var store = new Pkcs12StoreBuilder().Build();
-            store.SetKeyEntry("local", new AsymmetricKeyEntry(pair.Private),
-                new[] { new X509CertificateEntry(maker.Generate(new Asn1SignatureFactory("SHA256WITHRSA", pair.Private))) });
-            var pfx = new MemoryStream();
-            store.Save(pfx, "local".ToCharArray(), new SecureRandom());
-            return new X509Certificate2(pfx.ToArray(), "local", X509KeyStorageFlags.Exportable);
         }
     }
 }
