@@ -3,9 +3,11 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using SolteBex;
 using Xunit;
@@ -29,7 +31,7 @@ namespace Syteto.Tests
                 {
                     form.Show();
                     WebView2 view = null;
-                    Until(() => form.Zones.Zone != null && (view = Views(form).FirstOrDefault(v => v.CoreWebView2 != null)) != null);
+                    Until(() => form.Zones.Zone != null && (view = Views<WebView2>(form).FirstOrDefault(v => v.CoreWebView2 != null)) != null);
                     // The list's arrival reloads the start page, posted just after the list is in; that
                     // runs first, or it would take the place of the page asked for next.
                     Pump(TimeSpan.FromMilliseconds(500));
@@ -43,13 +45,22 @@ namespace Syteto.Tests
                     form.OpenHere("https://broken.pat/");
                     Until(() => Shown(view).Contains("identity didn't check out"));
                     Assert.DoesNotContain(form.Store.History, v => v.Url.Contains("broken.pat"));
+
+                    // A page's script that goes to the search address is not taken as the person's
+                    // typing: its fp:// query opens no Fennec page.
+                    var scripted = (CoreWebView2NavigationStartingEventArgs)Activator.CreateInstance(typeof(CoreWebView2NavigationStartingEventArgs),
+                        BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { 999UL, "https://browser.syteto.invalid/go?q=fp%3A%2F%2Fmeadow.pat%2F", false, false, CoreWebView2NavigationKind.NewDocument }, null);
+                    ((Delegate)typeof(CoreWebView2).GetField("NavigationStarting", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(view.CoreWebView2)).DynamicInvoke(view.CoreWebView2, scripted);
+                    Pump(TimeSpan.FromMilliseconds(500));
+                    Assert.True(scripted.Cancel);
+                    Assert.Empty(Views<FennecView>(form));
                 }
             }
             finally { SynchronizationContext.SetSynchronizationContext(before); }
         }
 
-        private static IEnumerable<WebView2> Views(Control parent) =>
-            parent.Controls.Cast<Control>().SelectMany(c => c is WebView2 v ? new[] { v } : Views(c));
+        private static IEnumerable<T> Views<T>(Control parent) where T : Control =>
+            parent.Controls.Cast<Control>().SelectMany(c => c is T v ? new[] { v } : Views<T>(c));
 
         // The page the engine shows from a string (the error pages) comes as a data address.
         private static string Shown(WebView2 view)

@@ -694,12 +694,12 @@ namespace SolteBex
         {
             string uri = e.Uri ?? "";
             // Go may navigate this same tab, so it runs after this handler has returned and not
-            // inside the event.
+            // inside the event. Only a person's search is taken as typed; a script's is dropped.
             if (uri.StartsWith(SearchPage, StringComparison.OrdinalIgnoreCase))
             {
                 e.Cancel = true;
                 string typed = Typed(uri);
-                BeginInvoke(new Action(() => Go(typed)));
+                if (e.IsUserInitiated) BeginInvoke(new Action(() => Go(typed)));
                 return;
             }
             if (Scheme(uri) == "fp")
