@@ -714,13 +714,14 @@ namespace SolteBex
             wakeAt = atMs;
             if (atMs <= 0) return;
             long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-            // A wake-up far off is capped at a minute.
+            // A wake-up far off is capped at a minute, and set again at each tick until its time.
             wake.Interval = (int)Math.Max(1, Math.Min(60000, atMs - now));
             wake.Start();
         }
         private void Tick()
         {
             wake.Stop();
+            if (wakeAt > DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()) { Wake(wakeAt); return; }
             // The page is told the later of the clock and the time it asked
             // for.
             long now = Math.Max(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), wakeAt);
