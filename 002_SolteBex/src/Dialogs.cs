@@ -201,7 +201,7 @@ namespace SolteBex {
             body.Controls.Add(version);
 
             f.Controls.Add(body);
-            f.ShowDialog(owner);
+            using (f) f.ShowDialog(owner);
         }
 
         public static void About(BrowserForm owner) {
@@ -232,7 +232,7 @@ namespace SolteBex {
             credits.Margin = P(0, 18, 0, 0);
             body.Controls.Add(credits);
             f.Controls.Add(body);
-            f.ShowDialog(owner);
+            using (f) f.ShowDialog(owner);
         }
 
         public static void Bookmarks(BrowserForm owner) {
@@ -243,6 +243,7 @@ namespace SolteBex {
             show = delegate {
                 // Each rebuild replaces all content, so removing the last bookmark brings up the
                 // empty view.
+                foreach (Control old in f.Controls.Cast<Control>().ToList()) old.Dispose();
                 f.Controls.Clear();
                 if (owner.Store.Bookmarks.Count == 0) { f.Controls.Add(Empty("No bookmarks yet", "Use the star beside the address to keep a page here.")); return; }
                 List<Row> rows = owner.Store.Bookmarks.Select(delegate(Bookmark b) {
@@ -254,13 +255,14 @@ namespace SolteBex {
                 f.Controls.Add(list);
             };
             show();
-            f.ShowDialog(owner);
+            using (f) f.ShowDialog(owner);
         }
 
         public static void History(BrowserForm owner) {
             Form f = Frame(owner, "History");
             Action show = null;
             show = delegate {
+                foreach (Control old in f.Controls.Cast<Control>().ToList()) old.Dispose();
                 f.Controls.Clear();
                 if (owner.Store.History.Count == 0) { f.Controls.Add(Empty("Nothing here yet", "The Syteto pages you open show up here.")); return; }
                 // Only the first 500 visits are listed. At is in Unix milliseconds and is shown in
@@ -282,7 +284,7 @@ namespace SolteBex {
                 f.Controls.Add(bar);
             };
             show();
-            f.ShowDialog(owner);
+            using (f) f.ShowDialog(owner);
         }
     }
 }
