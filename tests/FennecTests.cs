@@ -6,7 +6,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Threading;
 using SolteBex;
 using Xunit;
@@ -56,21 +55,6 @@ namespace Syteto.Tests
                 Assert.True(Fennec.Ok(Fennec.Fetch("fp://meadow.pat/about")));
             }
             finally { if (relay != null) { relay.Kill(); relay.Dispose(); } }
-        }
-
-        [Fact]
-        public void AWakeUpFarOffWaitsPastTheMinuteCap()
-        {
-            using (var view = new FennecView())
-            {
-                var wake = (System.Windows.Forms.Timer)typeof(FennecView).GetField("wake", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(view);
-                typeof(FennecView).GetMethod("Wake", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(view, new object[] { DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 120000 });
-                Assert.Equal(60000, wake.Interval);
-                // The capped tick comes a minute before the time asked for: the view waits on.
-                typeof(FennecView).GetMethod("Tick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(view, null);
-                Assert.True(wake.Enabled);
-                Assert.InRange(wake.Interval, 50000, 60000);
-            }
         }
     }
 }

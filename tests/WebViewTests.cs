@@ -54,6 +54,19 @@ namespace Syteto.Tests
                     Pump(TimeSpan.FromMilliseconds(500));
                     Assert.True(scripted.Cancel);
                     Assert.Empty(Views<FennecView>(form));
+
+                    // A Fennec page's wake-up more than a minute ahead is not told at the capped tick
+                    // a minute early: the view waits on. (Made here, on the thread that pumps: Mono's
+                    // WinForms posts to the thread that made its first control.)
+                    using (var fennec = new FennecView())
+                    {
+                        var wake = (System.Windows.Forms.Timer)typeof(FennecView).GetField("wake", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(fennec);
+                        typeof(FennecView).GetMethod("Wake", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(fennec, new object[] { DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 120000 });
+                        Assert.Equal(60000, wake.Interval);
+                        typeof(FennecView).GetMethod("Tick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(fennec, null);
+                        Assert.True(wake.Enabled);
+                        Assert.InRange(wake.Interval, 50000, 60000);
+                    }
                 }
             }
             finally { SynchronizationContext.SetSynchronizationContext(before); }
