@@ -111,14 +111,16 @@ namespace Syteto.Tests
                 }
             });
             var zones = Saved("{\"endings\":[\"pat\"],\"names\":{\"echo.pat\":{\"a\":[\"127.0.0.1\"]},\"gone.pat\":{\"a\":[]}}}");
-            using (var proxy = new PatProxy(zones).Start())
+            // With this computer's own certificate, as the browser runs it: a name that no gateway
+            // serves is still tunnelled on a port other than 443.
+            using (var proxy = new PatProxy(zones, SolteBex.LocalIdentity.Load(Folder())).Start())
             {
                 proxy.Ports.Add(port);
                 string echoed = null;
                 string head = Ask(proxy, "CONNECT echo.pat:" + port + " HTTP/1.1\r\n\r\n", s =>
                 {
                     s.Write(Encoding.ASCII.GetBytes("hello"), 0, 5);
-                    var b = new byte[5]; int n = 0; while (n < 5) n += s.Read(b, n, 5 - n);
+                    var b = new byte[5]; int n = 0, r; while (n < 5 && (r = s.Read(b, n, 5 - n)) > 0) n += r;
                     echoed = Encoding.ASCII.GetString(b);
                 });
                 Assert.StartsWith("HTTP/1.1 200", head);

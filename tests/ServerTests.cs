@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Threading;
 using SolteBex;
 using Syteto.Pat;
 using Xunit;
@@ -81,6 +84,28 @@ namespace Syteto.Tests
                 tls.Write(new byte[600000], 0, 600000);
                 Assert.Equal(200, PatHttp.Read(ReadAll(tls)).Status);
                 Assert.NotNull(proxy.Gateways.Own);
+            }
+        }
+
+        [Fact]
+        public void SessionsFullOfStreamsAreClosedOnceTheirStreamsEnd()
+        {
+            using (var proxy = new PatProxy(Zone(Folder()), Local))
+            {
+                var fields = new[] { new KeyValuePair<string, string>(":method", "GET"), new KeyValuePair<string, string>(":name", "hosted.pat"),
+                    new KeyValuePair<string, string>(":path", "/") };
+                var held = new List<(PtlsSession2 session, PtlsStream stream)>();
+                // The ordinary session and the own one, each filled until a new one takes its place.
+                foreach (var big in new[] { false, true })
+                {
+                    var first = proxy.Gateways.Stream(null, id => Ptls.Head2(id, fields), big);
+                    held.Add((first.session, first.stream));
+                    for (PtlsStream s; (s = first.session.Open()) != null; ) held.Add((first.session, s));
+                    Assert.NotSame(first.session, proxy.Gateways.Stream(null, id => Ptls.Head2(id, fields), big).session);
+                }
+                foreach (var h in held) h.session.Finished(h.stream);
+                for (int i = 0; i < 150 && !held.All(h => h.session.Dead); i++) Thread.Sleep(100);
+                Assert.True(held.All(h => h.session.Dead));
             }
         }
 

@@ -136,7 +136,7 @@ namespace Syteto.Pat
 						if (local != null && PatNames.IsPat(host))
 						{
 							PatRecord record = zones.Record(host);
-							if (record == null || port != 443) { await Reply(stream, 502, "Bad Gateway").ConfigureAwait(false); return; }
+							if (record == null || (record.ViaGateway && port != 443)) { await Reply(stream, 502, "Bad Gateway").ConfigureAwait(false); return; }
 							// TLS is terminated here only when nothing arrived past the CONNECT
 							// head. Bytes already read would never reach SslStream, so such a
 							// request continues below as a plain tunnel.

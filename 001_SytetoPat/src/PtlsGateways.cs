@@ -20,6 +20,8 @@ namespace Syteto.Pat
         /// Volatile because KeepAlive reads both fields without taking their locks.
         /// </summary>
         private volatile PtlsSession2 current, own;
+        // sessions that a new one took the place of, closed by KeepAlive once their streams are done
+        private readonly List<PtlsSession2> replaced = new List<PtlsSession2>();
         public PtlsSession2 Current { get { return current; } }
         public PtlsSession2 Own { get { return own; } }
         // how long a connection is kept once nothing has gone on it
@@ -67,6 +69,7 @@ namespace Syteto.Pat
                         // This connection is made without an early request, so the head goes out
                         // through Open.
                         var o = New().session;
+                        if (o0 != null) lock (replaced) replaced.Add(o0);
                         own = o;
                         var f = o.Open(head);
                         if (f != null) { return (o, f, false); }
@@ -86,6 +89,7 @@ namespace Syteto.Pat
                 // With an early request, stream 1 already carried it in the handshake. fresh is
                 // then true, and the head must not be sent again.
                 var (n, s) = New(early);
+                if (c != null) lock (replaced) replaced.Add(c);
                 current = n;
                 if (s != null) { return (n, s, true); }
                 return (n, n.Open(head) ?? throw new PtlsException("a new session had no room"), false);
@@ -122,6 +126,7 @@ namespace Syteto.Pat
             while (true)
             {
                 Thread.Sleep(10000);
+                lock (replaced) foreach (var r in replaced.Where(r => !r.Busy).ToList()) { replaced.Remove(r); r.Dispose(); }
                 foreach (var own in new[] { false, true })
                 {
                     // Each of the two connections is checked every 10 seconds.
