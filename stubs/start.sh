@@ -4,7 +4,7 @@
 # there is no display. The addresses given are passed on.
 set -e
 top="$(cd "$(dirname "$0")/.." && pwd)"
-dotnet build "$top/002_SolteBex/SolteBex.csproj" -nologo -v q
+dotnet build "$top/SolteBex/SolteBex.csproj" -nologo -v q
 bash "$top/stubs/servers.sh"
-exe="$top/002_SolteBex/bin/Debug/net48/SolteBex.exe"
+exe="$top/SolteBex/bin/Debug/net48/SolteBex.exe"
 if [ -z "$DISPLAY" ]; then exec xvfb-run -a mono "$exe" "$@"; else exec mono "$exe" "$@"; fi
