@@ -27,7 +27,7 @@ namespace Syteto.Pat
         /// </summary>
         private static readonly Regex Own = new Regex(@"^pb:(?://)?([a-z-]*)(.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
         /// <summary>The prefixes a shared address may start with.</summary>
-        private static readonly string[] Opens = { "https://obvotor.com/open/", "https://www.obvotor.com/open/", "https://domains.syteto.com/open/" };
+        private static readonly string[] Opens = { Open, "https://www.obvotor.com/open/", "https://domains.syteto.com/open/" };
 
         /// <summary>
         /// One host label of 1 to 63 characters, lower case, with no hyphen at either end; Resolve
@@ -38,7 +38,7 @@ namespace Syteto.Pat
         public static string HostOf(string uri)
         {
             // Any absolute URI is accepted, not only http(s); text that is not one gives "".
-            return Uri.TryCreate(uri, UriKind.Absolute, out var uri2) ? uri2.Host.ToLowerInvariant().TrimEnd('.') : "";
+            return Uri.TryCreate(uri, UriKind.Absolute, out var u) ? u.Host.ToLowerInvariant().TrimEnd('.') : "";
         }
 
 
@@ -59,8 +59,8 @@ namespace Syteto.Pat
         public static string Display(string uri)
         {
             if (string.IsNullOrEmpty(uri)) return "";
-            if (uri.StartsWith("https://browser.syteto.invalid/", StringComparison.OrdinalIgnoreCase))
-                return "pb://" + uri.Substring("https://browser.syteto.invalid/".Length);
+            if (uri.StartsWith(Pages.Base, StringComparison.OrdinalIgnoreCase))
+                return "pb://" + uri.Substring(Pages.Base.Length);
             Match m = Web.Match(uri);
             if (!m.Success || !PatNames.IsPat(HostIn(m.Groups[2].Value))) return uri;
             if (m.Groups[1].Value.Equals("https", StringComparison.OrdinalIgnoreCase) && Forward.IsForwarded(HostIn(m.Groups[2].Value)))

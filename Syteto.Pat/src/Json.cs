@@ -121,19 +121,19 @@ namespace Syteto.Pat
         private static void Write(StringBuilder b, object v)
         {
             if (v == null) { b.Append("null"); return; }
-            if (v is bool) { b.Append((bool)v ? "true" : "false"); return; }
+            if (v is bool flag) { b.Append(flag ? "true" : "false"); return; }
             // string comes before IEnumerable because a string is also an enumerable of char.
-            if (v is string) { WriteString(b, (string)v); return; }
-            if (v is int) { b.Append(((int)v).ToString(CultureInfo.InvariantCulture)); return; }
-            if (v is long) { b.Append(((long)v).ToString(CultureInfo.InvariantCulture)); return; }
+            if (v is string s) { WriteString(b, s); return; }
+            if (v is int i) { b.Append(i.ToString(CultureInfo.InvariantCulture)); return; }
+            if (v is long l) { b.Append(l.ToString(CultureInfo.InvariantCulture)); return; }
             // "R" writes a double so that parsing it back gives the same value.
-            if (v is double) { b.Append(((double)v).ToString("R", CultureInfo.InvariantCulture)); return; }
+            if (v is double d) { b.Append(d.ToString("R", CultureInfo.InvariantCulture)); return; }
             // A dictionary is also IEnumerable, so it has to be tested before the array branch.
-            if (v is IDictionary<string, object> d)
+            if (v is IDictionary<string, object> o)
             {
                 b.Append('{');
                 bool first = true;
-                foreach (KeyValuePair<string, object> kv in d)
+                foreach (KeyValuePair<string, object> kv in o)
                 {
                     if (!first) b.Append(',');
                     first = false;

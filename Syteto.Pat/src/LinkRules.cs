@@ -41,7 +41,7 @@ namespace Syteto.Pat
             if (scheme != "http" && scheme != "https") return NotWeb(scheme, person);
 
             string host = Addresses.HostOf(uri);
-            if (host == "browser.syteto.invalid")
+            if (host == Pages.Host)
             {
                 // The browser's own host over plain http is blocked.
                 if (scheme != "https") return LinkAction.Block;

@@ -9,10 +9,8 @@ namespace Syteto.Pat {
     /// <summary>These pages are served locally, so they share this host.</summary>
     public const string Host = "browser.syteto.invalid";
 
-    /// <summary>
-    /// Kept in step with Host by hand; it is not built from it.
-    /// </summary>
-    public const string Base = "https://browser.syteto.invalid/";
+    /// <summary>The address every own page lies under.</summary>
+    public const string Base = "https://" + Host + "/";
 
     /// <summary>The new tab page.</summary>
     public const string StartUrl = Base + "start";
@@ -154,8 +152,8 @@ namespace Syteto.Pat {
           default:
             title = "This page didn't load";
             // Only the unreachable page shows the detail, in parentheses and escaped.
-            var detail2 = string.IsNullOrEmpty(detail) ? "" : " (" + H(detail) + ")";
-            text = label + " didn't answer" + detail2 + ". Check the connection and try again.";
+            var shownDetail = string.IsNullOrEmpty(detail) ? "" : " (" + H(detail) + ")";
+            text = label + " didn't answer" + shownDetail + ". Check the connection and try again.";
             break;
         }
         body = "<h1>" + title + "</h1><p class=\"muted\">" + text + "</p>" +

@@ -19,10 +19,10 @@ namespace Syteto.Pat {
       var uri = new Uri(url);
       if (uri.Scheme != "https") throw new ArgumentException("https only", "url");
       var all = await Dns.GetHostAddressesAsync(uri.DnsSafeHost).ConfigureAwait(false);
-      var firstV6 = all.Where(a => a.AddressFamily == AddressFamily.InterNetworkV6).ToList();
-      var rest = all.Where(a => a.AddressFamily == AddressFamily.InterNetwork).ToList();
-      var prefer = all.Length > 0 && all[0].AddressFamily == AddressFamily.InterNetworkV6 ? firstV6 : rest;
-      var backup = ReferenceEquals(prefer, firstV6) ? rest : firstV6;
+      var v6 = all.Where(a => a.AddressFamily == AddressFamily.InterNetworkV6).ToList();
+      var v4 = all.Where(a => a.AddressFamily == AddressFamily.InterNetwork).ToList();
+      var prefer = all.Length > 0 && all[0].AddressFamily == AddressFamily.InterNetworkV6 ? v6 : v4;
+      var backup = ReferenceEquals(prefer, v6) ? v4 : v6;
       var addresses = new List<IPAddress>();
       // Interleave the two address families, leading with the one DNS listed first. A prefer list
       // of a, b, c and a backup of x give a, x, b, c.
@@ -39,9 +39,9 @@ namespace Syteto.Pat {
         foreach (var header in headers) req.Append(header.Key).Append(": ").Append(header.Value).Append("\r\n");
         var bytes = Encoding.ASCII.GetBytes(req.Append("\r\n").ToString());
         await tls.WriteAsync(bytes, 0, bytes.Length).ConfigureAwait(false);
-        var all2 = new MemoryStream();
-        await tls.CopyToAsync(all2).ConfigureAwait(false);
-        return Read(all2.ToArray());
+        var received = new MemoryStream();
+        await tls.CopyToAsync(received).ConfigureAwait(false);
+        return Read(received.ToArray());
       }
     }
 

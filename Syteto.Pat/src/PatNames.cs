@@ -27,7 +27,7 @@ namespace Syteto.Pat
 		public static bool Learn(IEnumerable<string> endings, bool saved = false)
 		{
 			// Distinct keeps first occurrences, so learned endings come before the defaults.
-			List<string> fresh = (saved ? endings.Concat(PatNames.DefaultEndings) : endings).Where(IsEnding).Distinct().ToList();
+			List<string> fresh = (saved ? endings.Concat(DefaultEndings) : endings).Where(IsEnding).Distinct().ToList();
 			if (fresh.Count == 0) fresh.Add("pat"); // never empty
 			// The comparison is order-sensitive, so the same set in a new order counts as a
 			// change.
@@ -56,7 +56,7 @@ namespace Syteto.Pat
 		}
 		// A valid name: one label, a dot, and a recognized ending (from the
 		// given endings, else the learned ones).
-		public static bool Valid(string name, System.Collections.Generic.ICollection<string> endings = null)
+		public static bool Valid(string name, ICollection<string> endings = null)
 		{
 			// Valid splits at the first dot, so a.b.pat yields ending "b.pat" and fails. The name
 			// is not lowercased, so Shop.pat fails the label check.

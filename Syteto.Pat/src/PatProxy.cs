@@ -105,9 +105,7 @@ namespace Syteto.Pat
 				try
 				{
 					NetworkStream stream = client.GetStream();
-					var head = await ReadHead(stream).ConfigureAwait(false);
-					string text = head.Item1;
-					byte[] rest = head.Item2;
+					(string text, byte[] rest) = await ReadHead(stream).ConfigureAwait(false);
 					if (text == null) return;
 					// Only the request line is parsed. It must split into exactly method, target
 					// and version, or the reply is 400.
@@ -118,9 +116,9 @@ namespace Syteto.Pat
 					if ((method == "GET" || method == "HEAD") && target == "/proxy.pac")
 					{
 						byte[] body = Encoding.ASCII.GetBytes(Pac);
-						byte[] head2 = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: application/x-ns-proxy-autoconfig\r\n" +
+						byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: application/x-ns-proxy-autoconfig\r\n" +
 							string.Format("Content-Length: {0}\r\nCache-Control: no-store\r\nConnection: close\r\n\r\n", body.Length));
-						await stream.WriteAsync(head2, 0, head2.Length).ConfigureAwait(false);
+						await stream.WriteAsync(head, 0, head.Length).ConfigureAwait(false);
 						if (method == "GET") await stream.WriteAsync(body, 0, body.Length).ConfigureAwait(false);
 						return;
 					}
@@ -292,7 +290,7 @@ namespace Syteto.Pat
 								return winner.Key;
 							}
 							// Reading Exception marks the failed task's fault as observed.
-							var observe = done.Exception; // observed, not left to the finalizer
+							_ = done.Exception;
 							winner.Key.Dispose();
 						}
 					}

@@ -299,9 +299,9 @@ namespace Syteto.Pat
         /// bytes.</summary>
         public static bool MovesALot(IList<KeyValuePair<string, string>> headers, long length, bool chunked)
         {
-            // A chunked body has unknown length and counts as large. 32768 bytes or more also
-            // qualifies, as do range and media fetches.
-            return chunked || length >= 32768
+            // A chunked body has unknown length and counts as large. OwnSession (32768) bytes or
+            // more also qualifies, as do range and media fetches.
+            return chunked || length >= OwnSession
                 || headers.Any(h => h.Key == "range" || (h.Key == "sec-fetch-dest" && (h.Value == "video" || h.Value == "audio")));
         }
 

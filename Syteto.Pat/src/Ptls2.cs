@@ -5,14 +5,6 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using Org.BouncyCastle.Asn1.Sec;
-using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Crypto.Agreement;
-using Org.BouncyCastle.Crypto.Digests;
-using Org.BouncyCastle.Crypto.Generators;
-using Org.BouncyCastle.Crypto.Modes;
-using Org.BouncyCastle.Crypto.Parameters;
-using Org.BouncyCastle.Security;
 
 namespace Syteto.Pat
 {
@@ -38,9 +30,9 @@ namespace Syteto.Pat
         private readonly object gate = new object();
         private readonly Queue<Event> events = new Queue<Event>();
         /// <summary>
-        /// Send credit starts at 262144 bytes. Grant adds to it when kind-5 frames arrive.
+        /// Send credit starts at UpWindow bytes. Grant adds to it when Window frames arrive.
         /// </summary>
-        private int credit = 262144;        // what we may send, until the gateway says otherwise
+        private int credit = Ptls.UpWindow; // what we may send, until the gateway says otherwise
         private int taken;                  // received and not yet given back to them
         private volatile string resetReason;
         private volatile bool ended;
@@ -93,10 +85,11 @@ namespace Syteto.Pat
         // data given up by the consumer, so more may come
         public void Consumed(int n)
         {
-            // Once 131072 bytes have been taken, the whole count is given back in one kind-5 frame
-            // and the count restarts. For example, 100000 then 40000 gives one grant of 140000.
+            // Once GiveBack (131072) bytes have been taken, the whole count is given back in one
+            // Window frame and the count restarts. For example, 100000 then 40000 gives one grant
+            // of 140000.
             taken += n;
-            if (taken >= 131072) { session.Write(Ptls.Frame2(5, Id, Ptls.U32(taken))); taken = 0; }
+            if (taken >= Ptls.GiveBack) { session.Write(Ptls.Frame2(Ptls.Window, Id, Ptls.U32(taken))); taken = 0; }
         }
 
         public void SendData(byte[] data, int offset, int count)
@@ -118,9 +111,9 @@ namespace Syteto.Pat
                         Monitor.Wait(gate, left);
                     }
                     if (resetReason != null || session.Dead) throw new PtlsException("the gateway stopped the request");
-                    // A data frame holds at most 16384 bytes and never more than the credit left.
-                    // With credit 10000 and 50000 to send, 10000 go, then this waits.
-                    nlen = Math.Min(Math.Min(end - at, credit), 16384);
+                    // A data frame holds at most UpChunk (16384) bytes and never more than the
+                    // credit left. With credit 10000 and 50000 to send, 10000 go, then this waits.
+                    nlen = Math.Min(Math.Min(end - at, credit), Ptls.UpChunk);
                     credit -= nlen;
                     noff = at;
                 }
@@ -128,16 +121,16 @@ namespace Syteto.Pat
                 // do not hold up Push or Grant.
                 var chunk = new byte[nlen];
                 Array.Copy(data, noff, chunk, 0, nlen);
-                session.Write(Ptls.Frame2(2, Id, chunk));
+                session.Write(Ptls.Frame2(Ptls.Data, Id, chunk));
                 at += nlen;
             }
         }
 
-        public void SendEnd() { session.Write(Ptls.Frame2(3, Id, null)); }
+        public void SendEnd() { session.Write(Ptls.Frame2(Ptls.End, Id)); }
         public void Abandon(string why = "cancelled")
         {
-            // Kind 4 with a UTF-8 reason tells the gateway to drop this stream.
-            try { session.Write(Ptls.Frame2(4, Id, Encoding.UTF8.GetBytes(why))); } catch (IOException) { }
+            // A Reset with a UTF-8 reason tells the gateway to drop this stream.
+            try { session.Write(Ptls.Frame2(Ptls.Reset, Id, Encoding.UTF8.GetBytes(why))); } catch (IOException) { }
         }
     }
 
@@ -212,13 +205,13 @@ namespace Syteto.Pat
                     new KeyValuePair<string, string>(":path", early.Path) };
                 fields.AddRange(early.Headers);
                 var head = Ptls.Head2(1, fields);
-                var body = Ptls.Frame2(3, 1, null);
+                var body = Ptls.Frame2(Ptls.End, 1);
                 // The early payload is two length-prefixed frames for stream 1: the head, then an
                 // end frame, so this request carries no body.
                 payload = U16(head.Length).Concat(head).Concat(U16(body.Length)).Concat(body).ToArray();
             }
             var (msg1, resume) = Ptls.NkInitiate(Encoding.ASCII.GetBytes("PTLS/2").Concat(prologue).ToArray(),
-                gatewayKey, payload, null);
+                gatewayKey, payload);
             var stream = client.GetStream();
             var hello = Encoding.ASCII.GetBytes("PTLS").Concat(new byte[] { 2 })
                 .Concat(prologue).Concat(U16(msg1.Length)).Concat(msg1).ToArray();
@@ -245,8 +238,8 @@ namespace Syteto.Pat
             lock (streams)
             {
                 // Returns null rather than throwing when the session is closed, draining or
-                // already has 64 streams. Callers then turn to a new connection.
-                if (dead || draining || streams.Count >= 64) return null;
+                // already has MaxStreams streams. Callers then turn to a new connection.
+                if (dead || draining || streams.Count >= Ptls.MaxStreams) return null;
                 var s = new PtlsStream(this, nextId);
                 streams[nextId] = s;
                 nextId += 2;
@@ -321,25 +314,26 @@ namespace Syteto.Pat
                     var id = (frame[1] << 24) | (frame[2] << 16) | (frame[3] << 8) | frame[4];
                     var rest = new byte[frame.Length - 5];
                     Array.Copy(frame, 5, rest, 0, rest.Length);
-                    // Kinds 6 to 8 and a reset on id 0 concern the whole connection, not a stream.
-                    if (kind == 6) { Write(Ptls.Frame2(7, 0, rest)); continue; } // a poll: echoed back
-                    if (kind == 7) continue;                                      // its answer
-                    if (kind == 8) { draining = true; continue; }                 // the gateway won't take any more
-                    if (kind == 4 && id == 0) return;                             // the connection is to end
+                    // Ping, Pong, Goaway and a reset on id 0 concern the whole connection, not a
+                    // stream.
+                    if (kind == Ptls.Ping) { Write(Ptls.Frame2(Ptls.Pong, 0, rest)); continue; } // a poll: echoed back
+                    if (kind == Ptls.Pong) continue;                                             // its answer
+                    if (kind == Ptls.Goaway) { draining = true; continue; }                      // the gateway won't take any more
+                    if (kind == Ptls.Reset && id == 0) return;                                   // the connection is to end
                     PtlsStream s;
                     lock (streams) { streams.TryGetValue(id, out s); }
                     // Frames for unknown or finished ids are dropped.
                     if (s == null) continue;
                     switch (kind)
                     {
-                        case 1: s.Push(new PtlsStream.Event { Kind = PtlsStream.Kind.Head,
-                            Fields = Ptls.DecodeHead(new byte[] { 1 }.Concat(rest).ToArray()) }); break;
-                        case 2: s.Push(new PtlsStream.Event { Kind = PtlsStream.Kind.Data, Bytes = rest }); break;
-                        case 3: s.Push(new PtlsStream.Event { Kind = PtlsStream.Kind.End }); break;
-                        case 4: s.Push(new PtlsStream.Event { Kind = PtlsStream.Kind.Reset, Reason = Encoding.UTF8.GetString(rest) }); break;
+                        case Ptls.Head: s.Push(new PtlsStream.Event { Kind = PtlsStream.Kind.Head,
+                            Fields = Ptls.DecodeHead(new[] { Ptls.Head }.Concat(rest).ToArray()) }); break;
+                        case Ptls.Data: s.Push(new PtlsStream.Event { Kind = PtlsStream.Kind.Data, Bytes = rest }); break;
+                        case Ptls.End: s.Push(new PtlsStream.Event { Kind = PtlsStream.Kind.End }); break;
+                        case Ptls.Reset: s.Push(new PtlsStream.Event { Kind = PtlsStream.Kind.Reset, Reason = Encoding.UTF8.GetString(rest) }); break;
                         // A grant is taken only as exactly four bytes. Any other length is
                         // ignored.
-                        case 5: if (rest.Length == 4) s.Grant((rest[0] << 24) | (rest[1] << 16) | (rest[2] << 8) | rest[3]); break;
+                        case Ptls.Window: if (rest.Length == 4) s.Grant((rest[0] << 24) | (rest[1] << 16) | (rest[2] << 8) | rest[3]); break;
                     }
                 }
             }

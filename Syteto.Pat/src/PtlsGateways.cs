@@ -149,10 +149,10 @@ namespace Syteto.Pat
                         cur.Dispose();       // a connection to nowhere: frames go out, nothing comes back
                     else if (now - cur.LastOut > TimeSpan.FromSeconds(30) || now - cur.LastIn > TimeSpan.FromSeconds(30))
                     {
-                        // After 30 quiet seconds in either direction, a kind-6 poll with 8 random
-                        // bytes goes out on id 0. The gateway's echo refreshes LastIn.
+                        // After 30 quiet seconds in either direction, a Ping with 8 random bytes
+                        // goes out on id 0. The gateway's echo refreshes LastIn.
                         var n = new byte[8]; rnd.NextBytes(n);
-                        try { cur.Write(Ptls.Frame2(6, 0, n)); }
+                        try { cur.Write(Ptls.Frame2(Ptls.Ping, 0, n)); }
                         catch (IOException) { }
                     }
                 }

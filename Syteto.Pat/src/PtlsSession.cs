@@ -4,14 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
-using Org.BouncyCastle.Asn1.Sec;
-using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Crypto.Agreement;
-using Org.BouncyCastle.Crypto.Digests;
-using Org.BouncyCastle.Crypto.Generators;
-using Org.BouncyCastle.Crypto.Modes;
-using Org.BouncyCastle.Crypto.Parameters;
-using Org.BouncyCastle.Security;
 
 namespace Syteto.Pat
 {
@@ -67,7 +59,7 @@ namespace Syteto.Pat
             // The key id is used twice: after "PTLS/1" as the prologue bound into the handshake,
             // and in clear in the hello.
             var prologue = Ptls.KeyId(gatewayKey);
-            var (msg1, resume) = Ptls.NkInitiate(Encoding.ASCII.GetBytes("PTLS/1").Concat(prologue).ToArray(), gatewayKey, null, null);
+            var (msg1, resume) = Ptls.NkInitiate(Encoding.ASCII.GetBytes("PTLS/1").Concat(prologue).ToArray(), gatewayKey);
             var stream = client.GetStream();
             // Hello layout: "PTLS", version byte 1, key id, the two-byte big-endian length of
             // msg1, then msg1. A 300-byte msg1 gives the length bytes 0x01 0x2C.
@@ -131,29 +123,29 @@ namespace Syteto.Pat
                 };
                 head.AddRange(headers);
                 WriteFrame(Ptls.EncodeHead(head));
-                // Chunks are cut at 60000 bytes so each frame, with its kind byte 2, stays well
-                // under the 65535 limit of the length prefix. For example, 150000 bytes go as
-                // 60000, 60000 and 30000. An empty chunk sends no frame.
+                // Chunks are cut at Chunk (60000) bytes so each frame, with its Data kind byte,
+                // stays well under the 65535 limit of the length prefix. For example, 150000 bytes
+                // go as 60000, 60000 and 30000. An empty chunk sends no frame.
                 body(chunk =>
                 {
-                    for (var off = 0; off < chunk.Length; off += 60000)
+                    for (var off = 0; off < chunk.Length; off += Ptls.Chunk)
                     {
-                        var n = Math.Min(60000, chunk.Length - off);
+                        var n = Math.Min(Ptls.Chunk, chunk.Length - off);
                         var f = new byte[n + 1];
-                        f[0] = 2;
+                        f[0] = Ptls.Data;
                         Array.Copy(chunk, off, f, 1, n);
                         WriteFrame(f);
                     }
                 });
-                // A lone kind byte 3 ends the request body. Flushing only here sends head, body
+                // A lone End kind byte ends the request body. Flushing only here sends head, body
                 // and end together.
-                WriteFrame(new byte[] { 3 });
+                WriteFrame(new[] { Ptls.End });
                 output.Flush();
 
                 var frame = ReadFrame();
-                // Kind 4 is a refusal, followed by a UTF-8 reason. An empty frame goes on to
+                // A Reset kind is a refusal, followed by a UTF-8 reason. An empty frame goes on to
                 // DecodeHead.
-                if (frame.Length != 0 && frame[0] == 4)
+                if (frame.Length != 0 && frame[0] == Ptls.Reset)
                     throw new PtlsException("the gateway refused the request: " + Encoding.UTF8.GetString(frame, 1, frame.Length - 1));
                 var rhead = Ptls.DecodeHead(frame);
                 // The first field must be :status with an integer value. Only the fields after it
@@ -177,12 +169,12 @@ namespace Syteto.Pat
                 while (true)
                 {
                     frame = ReadFrame();
-                    // Data frames (kind 2) reach the sink without their kind byte. The first other
-                    // frame stops the loop, and only a single byte 3 counts as a proper end.
-                    if (frame.Length == 0 || frame[0] != 2) break;
+                    // Data frames reach the sink without their kind byte. The first other frame
+                    // stops the loop, and only a single End byte counts as a proper end.
+                    if (frame.Length == 0 || frame[0] != Ptls.Data) break;
                     sink(frame.Skip(1).ToArray());
                 }
-                if (frame.Length == 1 && frame[0] == 3)
+                if (frame.Length == 1 && frame[0] == Ptls.End)
                 {
                     Used = DateTime.UtcNow; // a keep-alive answered, not a connection left idle
                     return;
