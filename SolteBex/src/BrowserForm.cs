@@ -375,7 +375,7 @@ namespace SolteBex
 
             // The browser's own pages are answered from memory by OnOwnPage and never reach the
             // network.
-            core.AddWebResourceRequestedFilter("https://browser.syteto.invalid/*",
+            core.AddWebResourceRequestedFilter(Pages.Base + "*",
                 CoreWebView2WebResourceContext.All);
             core.WebResourceRequested += (s, e) => OnOwnPage(e);
 
@@ -432,7 +432,7 @@ namespace SolteBex
             LayoutStrip();
         }
 
-        private void ShowStart(Tab tab) => tab.Core?.Navigate("https://browser.syteto.invalid/start");
+        private void ShowStart(Tab tab) => tab.Core?.Navigate(Pages.StartUrl);
 
         private Tab NewFennecTab(string url, bool select = true, Tab opener = null)
         {
@@ -491,7 +491,7 @@ namespace SolteBex
         {
             if (!Fennec.On) { Say("Fennec pages are off. Settings turns them on."); return; }
             var parsed = Fennec.Split(url.Split('#')[0]);
-            string path = parsed?.Item2 ?? "/";
+            string path = parsed?.Path ?? "/";
             string name = Path.GetFileName(path.Split('?')[0]);
             if (string.IsNullOrEmpty(name)) name = "download";
             Say("Downloading " + name + " over Fennec");
@@ -624,7 +624,7 @@ namespace SolteBex
             // The filter already limits this to the browser's own origin; the host is checked
             // again before anything is served.
             if (env == null || !Uri.TryCreate(e.Request.Uri, UriKind.Absolute, out Uri uri) ||
-                uri.Host != "browser.syteto.invalid") return;
+                uri.Host != Pages.Host) return;
 
             byte[] body = null;
             string type = "text/html; charset=utf-8";
@@ -671,9 +671,6 @@ namespace SolteBex
             if (!Shell.OpenOutside(uri)) Say("No browser on this PC can open " + Addresses.HostOf(uri));
         }
 
-        // The start page's search box hands what was typed to this address.
-        private const string SearchPage = "https://browser.syteto.invalid/go";
-
         /// <summary>
         /// Takes the first q parameter, up to the next &amp; or #. '+' becomes a space before
         /// unescaping, so an encoded %2B stays a plus. Example: "/go?q=red+fox%21&amp;x=1" gives
@@ -695,7 +692,7 @@ namespace SolteBex
             string uri = e.Uri ?? "";
             // Go may navigate this same tab, so it runs after this handler has returned and not
             // inside the event. Only a person's search is taken as typed; a script's is dropped.
-            if (uri.StartsWith(SearchPage, StringComparison.OrdinalIgnoreCase))
+            if (uri.StartsWith(Pages.GoUrl, StringComparison.OrdinalIgnoreCase))
             {
                 e.Cancel = true;
                 string typed = Typed(uri);
@@ -739,20 +736,18 @@ namespace SolteBex
             // Anything cancelled above never gets an entry.
             tab.Navigations[e.NavigationId] = uri;
 
-            bool isRedirected = e.IsRedirected;
-            bool backOrForward = BackOrForward(e);
             // Schemes owned by other apps return before the link rules, and before the tab is
             // marked loading.
             if (LinkRules.OtherApps.Contains(Scheme(uri))) return;
 
-            switch (LinkRules.Navigation(uri, tab.InFlow, isRedirected, backOrForward, e.IsUserInitiated))
+            switch (LinkRules.Navigation(uri, tab.InFlow, e.IsRedirected, BackOrForward(e), e.IsUserInitiated))
             {
                 case LinkAction.Here:
                     {
                         // A clearnet page remembers the Syteto site that names it.
                         string naming = Addresses.HostOf(uri);
                         if (PatNames.IsPat(naming)) tab.LastOurs = naming;
-                        else if (Forward.Names.TryGetValue(naming, out string global)) tab.LastOurs = global;
+                        else if (Forward.Names.TryGetValue(naming, out string name)) tab.LastOurs = name;
                         break;
                     }
                 case LinkAction.HereInFlow:
@@ -773,7 +768,7 @@ namespace SolteBex
             }
 
             // Only navigations still running mark the tab as loading.
-            if (e.Cancel == false)
+            if (!e.Cancel)
             {
                 tab.Loading = true;
                 Sync(tab);
@@ -876,7 +871,7 @@ namespace SolteBex
             {
                 tab.InFlow = false;
                 // A clearnet name that Forward knows is recorded as the Syteto name behind it.
-                tab.LastOurs = Forward.Names.TryGetValue(host, out string global) ? global : host;
+                tab.LastOurs = Forward.Names.TryGetValue(host, out string name) ? name : host;
             }
             Sync(tab);
         }
@@ -898,7 +893,7 @@ namespace SolteBex
                 }
             }
             else if (requested != null && requested.StartsWith("http", StringComparison.OrdinalIgnoreCase) &&
-                Addresses.HostOf(requested) != "browser.syteto.invalid")
+                Addresses.HostOf(requested) != Pages.Host)
             {
                 switch (e.WebErrorStatus)
                 {
@@ -917,8 +912,8 @@ namespace SolteBex
                         string host = Addresses.HostOf(requested);
                         // "nopat" only when the host has a Syteto ending, the list has arrived
                         // and has no entry for it. Every other failure is "network".
-                        bool registered = PatNames.IsPat(host) && Zones.Zone != null && Zones.Record(host) == null;
-                        ShowError(tab, registered ? "nopat" : "network", requested, e.WebErrorStatus.ToString());
+                        bool unregistered = PatNames.IsPat(host) && Zones.Zone != null && Zones.Record(host) == null;
+                        ShowError(tab, unregistered ? "nopat" : "network", requested, e.WebErrorStatus.ToString());
                         break;
                 }
             }
@@ -1005,11 +1000,11 @@ namespace SolteBex
 
         private void Go(string text)
         {
-            string non = (text ?? "").Trim();
-            if (non.StartsWith("fp://", StringComparison.OrdinalIgnoreCase)) { OpenFennec(non); return; }
+            string trimmed = (text ?? "").Trim();
+            if (trimmed.StartsWith("fp://", StringComparison.OrdinalIgnoreCase)) { OpenFennec(trimmed); return; }
             // A bare name Fennec knows opens there, unless the Syteto web serves the
             // same name.
-            string alone = non.ToLowerInvariant().TrimEnd('/');
+            string alone = trimmed.ToLowerInvariant().TrimEnd('/');
             // The name is compared lowercase and without a trailing slash: "Garden/" is looked up
             // as "garden".
             if (Fennec.On && Fennec.Known.Contains(alone) && Zones.Record(alone) == null)
@@ -1122,9 +1117,9 @@ namespace SolteBex
 
             // The flow strip shows only on an error-free clearnet page reached from a Syteto
             // site.
-            bool strip = ok && hasPage && !patPage && tab.InFlow && tab.FlowFrom.Length > 0;
-            if (strip) flow.Show(host, tab.FlowFrom);
-            if (flow.Visible != strip) flow.Visible = strip;
+            bool showFlow = ok && hasPage && !patPage && tab.InFlow && tab.FlowFrom.Length > 0;
+            if (showFlow) flow.Show(host, tab.FlowFrom);
+            if (flow.Visible != showFlow) flow.Visible = showFlow;
 
             Text = !start && !string.IsNullOrEmpty(title) && title != "about:blank"
                 ? title + " · " + AppName : AppName;

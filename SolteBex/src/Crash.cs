@@ -32,7 +32,7 @@ namespace SolteBex {
             // The whole entry is built before anything can fail, so the log gets the complete text
             // or nothing.
             string details = string.Format("{0:yyyy-MM-dd HH:mm:ss} {1} {2}, {3}\r\n",
-                                           DateTime.Now, "SolteBex", "0.13.1", where) +
+                                           DateTime.Now, BrowserForm.AppName, BrowserForm.Version, where) +
                              string.Format("Windows {0} ({1}-bit), .NET Framework {2}\r\n",
                                            Environment.OSVersion.Version,
                                            Environment.Is64BitProcess ? "64" : "32",

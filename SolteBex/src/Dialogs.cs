@@ -158,7 +158,7 @@ namespace SolteBex {
             check.Click += async delegate {
                 check.Enabled = false;
                 check.Text = "Checking…";
-                bool ok = await Task.Run<bool>(delegate { return owner.Zones.Refresh(); });
+                bool ok = await Task.Run(delegate { return owner.Zones.Refresh(); });
                 if (f.IsDisposed) return;
                 check.Enabled = true;
                 check.Text = "Check now";
@@ -196,7 +196,7 @@ namespace SolteBex {
             };
             body.Controls.Add(clear);
 
-            Label version = Text("SolteBex 0.13.1", C.Subtle, 12, FontStyle.Regular);
+            Label version = Text(BrowserForm.AppName + " " + BrowserForm.Version, C.Subtle, 12, FontStyle.Regular);
             version.Margin = P(0, 28, 0, 0);
             body.Controls.Add(version);
 
@@ -216,7 +216,7 @@ namespace SolteBex {
             using (var icon = new Icon(s, C.S(64), C.S(64)))
                 body.Controls.Add(new PictureBox { Image = icon.ToBitmap(), SizeMode = PictureBoxSizeMode.Zoom, Size = new Size(C.S(64), C.S(64)), Margin = P(0, 0, 0, 12) });
             body.Controls.Add(Text("SolteBex", C.Ink, 20, FontStyle.Regular));
-            body.Controls.Add(Text("Version 0.13.1", C.Subtle, 13, FontStyle.Regular));
+            body.Controls.Add(Text("Version " + BrowserForm.Version, C.Subtle, 13, FontStyle.Regular));
             List<string> endings = PatNames.Endings().Select(delegate(string e) { return "." + e; }).ToList();
             // Endings a, b, c read ".a, .b and .c". A single ending stands alone.
             string list = endings.Count == 1 ? endings[0] : string.Join(", ", endings.Take(endings.Count - 1)) + " and " + endings.Last();

@@ -95,7 +95,7 @@ namespace SolteBex
         /// <summary>Maps the core in first, then loads it.</summary>
         public static void Warm()
         {
-            DateTime started = DateTime.UtcNow;
+            DateTime t0 = DateTime.UtcNow;
             string library = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Dll);
             try
             {
@@ -109,7 +109,7 @@ namespace SolteBex
                     // The error is read straight after the failed call, before anything else runs.
                     int error = (map == IntPtr.Zero) ? Marshal.GetLastWin32Error() : 0;
                     if (map != IntPtr.Zero) CloseHandle(map);
-                    Log(string.Format("core: mapped to run in {0} ms", (int)(DateTime.UtcNow - started).TotalMilliseconds)
+                    Log(string.Format("core: mapped to run in {0} ms", (int)(DateTime.UtcNow - t0).TotalMilliseconds)
                         + (error != 0 ? string.Format(" (error {0})", error) : ""));
                 }
             }
@@ -161,25 +161,22 @@ namespace SolteBex
 
         public static bool Ok(Dictionary<string, object> j)
         {
-            object v;
             // Only a JSON true counts. A missing key, a null dictionary or the string "true" all
             // read as failure.
-            return j != null && j.TryGetValue("ok", out v) && v is bool && (bool)v;
+            return j != null && j.TryGetValue("ok", out object v) && v is bool ok && ok;
         }
 
         public static string Str(Dictionary<string, object> j, string key)
         {
-            object v;
             // Gives an empty string rather than null, so callers test Length.
-            return (j != null && j.TryGetValue(key, out v) && v is string) ? (string)v : "";
+            return j != null && j.TryGetValue(key, out object v) && v is string s ? s : "";
         }
 
         public static long Num(Dictionary<string, object> j, string key)
         {
-            object v;
             // Only a double counts; anything else reads as 0. The fraction is cut toward zero, so
             // 3.9 gives 3.
-            return (j != null && j.TryGetValue(key, out v) && v is double) ? (long)(double)v : 0L;
+            return j != null && j.TryGetValue(key, out object v) && v is double d ? (long)d : 0L;
         }
 
         /// <summary>
@@ -380,14 +377,14 @@ namespace SolteBex
         }
 
         // At most once every thirty seconds, whatever asks.
-        private static bool SyncNames(string t)
+        private static bool SyncNames(string targets)
         {
             // The time is stamped before asking, so a failed sync still blocks the next one for
             // thirty seconds. The caller then skips its retry.
             lock (Lock) { if (DateTime.UtcNow - lastSync < TimeSpan.FromSeconds(30)) return false; lastSync = DateTime.UtcNow; }
             byte[] store = Read("zone.bin");
-            Log("names: asking at " + t);
-            Dictionary<string, object> names = Answer(fennec_sync_names(Z(t), store, Len(store)));
+            Log("names: asking at " + targets);
+            Dictionary<string, object> names = Answer(fennec_sync_names(Z(targets), store, Len(store)));
             Log(string.Format("names: ok={0} {1} {2} update {3} to {4}",
                 Ok(names), Str(names, "step"), Str(names, "error"), Num(names, "seq_before"), Num(names, "seq_after")));
             string fresh = Str(names, "zone");
@@ -396,14 +393,14 @@ namespace SolteBex
             Write("zone.bin", zone);
             fennec_set_zone(zone, Len(zone));
             // Forced, but still subject to the ten-minute guard.
-            RefreshDirectory(t, true);
+            RefreshDirectory(targets, true);
             return true;
         }
 
         private static DateTime lastDirectorySync = DateTime.MinValue;
 
         // Every six hours unless asked now, and never twice within ten minutes.
-        private static void RefreshDirectory(string t, bool now)
+        private static void RefreshDirectory(string targets, bool now)
         {
             string mark = Path.Combine(Folder, "directory.synced");
             lock (Lock)
@@ -421,7 +418,7 @@ namespace SolteBex
             Task.Run(() =>
             {
                 byte[] store = Read("directory.bin");
-                Dictionary<string, object> directory = Answer(fennec_sync_directory(Z(t), store, Len(store)));
+                Dictionary<string, object> directory = Answer(fennec_sync_directory(Z(targets), store, Len(store)));
                 // An issuer failure ends here without a log line and without touching the mark.
                 if (Str(directory, "step") == "issuer") return;
                 Log(string.Format("gateways: ok={0} listed {1} usable {2} {3}",
@@ -454,7 +451,7 @@ namespace SolteBex
         {
             Start();
             Dictionary<string, object> device = new Dictionary<string, object>
-                { { "model", "Windows " + Environment.OSVersion.Version?.ToString() }, { "app", "browser 0.13.1" } };
+                { { "model", "Windows " + Environment.OSVersion.Version?.ToString() }, { "app", "browser " + BrowserForm.Version } };
             return Answer(fennec_post_form(Z(Targets()), Z(action), Z(Json.Write(fields)), Z(Json.Write(device))));
         }
 
@@ -477,7 +474,7 @@ namespace SolteBex
             // A missing or non-list "sites" gives an empty list, and entries that aren't strings
             // are dropped.
             List<object> listed = Answer(fennec_sites()).TryGetValue("sites", out v) ? v as List<object> : null;
-            return Known = ((listed ?? new List<object>()).OfType<string>()).ToArray();
+            return Known = (listed ?? new List<object>()).OfType<string>().ToArray();
         }
 
         /// <summary>A short human line: how many names, how fresh, how many kept pages.</summary>
@@ -502,7 +499,7 @@ namespace SolteBex
         // ---- addresses ---------------------------------------------------------
 
         /// <summary>Host and rest of a fp:// address, or none for a web one.</summary>
-        public static (string, string)? Split(string url)
+        public static (string Host, string Path)? Split(string url)
         {
             string s = (url ?? "").Trim();
             if (!s.StartsWith("fp://", StringComparison.OrdinalIgnoreCase)) return null;
@@ -517,14 +514,14 @@ namespace SolteBex
         public static string Normal(string url)
         {
             var split = Split(url);
-            return split == null ? (url ?? "").Trim() : "fp://" + split.Value.Item1 + split.Value.Item2;
+            return split == null ? (url ?? "").Trim() : "fp://" + split.Value.Host + split.Value.Path;
         }
 
         /// <summary>What the bar shows: the address without its scheme, nothing else changed.</summary>
         public static string Short(string url)
         {
             var split = Split(url);
-            return split == null ? url ?? "" : split.Value.Item1 + (split.Value.Item2 == "/" ? "" : split.Value.Item2);
+            return split == null ? url ?? "" : split.Value.Host + (split.Value.Path == "/" ? "" : split.Value.Path);
         }
 
         /// <summary>True for an address that ends in a sha256 id.</summary>

@@ -17,7 +17,7 @@ namespace SolteBex
         /// <summary>
         /// Zero means no engine: it was never created or has been freed.
         /// </summary>
-        private IntPtr h;
+        private IntPtr engine;
 
         [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)]
         private static extern IntPtr fennec_engine_new(byte[] page, UIntPtr len, uint theme, float scale);
@@ -39,28 +39,27 @@ namespace SolteBex
         [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)]
         private static extern int fennec_engine_focus(IntPtr e, uint id);
 
-        public bool Open { get { return h != IntPtr.Zero; } }
+        public bool Open { get { return engine != IntPtr.Zero; } }
 
         public FennecPage(byte[] light, float scale)
         {
             // If the engine returns no handle, Open is false and every call does nothing.
-            h = fennec_engine_new(light, new UIntPtr((uint)light.Length), 1u, scale);
+            engine = fennec_engine_new(light, new UIntPtr((uint)light.Length), 1u, scale);
         }
 
-        public void Resize(int w, int height)
+        public void Resize(int width, int height)
         {
             // Sizes are clamped to at least 1, so zero or negative sizes never reach the engine.
-            if (Open) fennec_engine_resize(h, (uint)Math.Max(1, w), (uint)Math.Max(1, height));
+            if (Open) fennec_engine_resize(engine, (uint)Math.Max(1, width), (uint)Math.Max(1, height));
         }
 
         /// <summary>Find text on the page: the engine's answer and the number of matches.</summary>
-        public (int, int) Find(string text, int step)
+        public (int At, int Count) Find(string text, int step)
         {
             if (!Open) return (0, 0);
             byte[] b = Encoding.UTF8.GetBytes(text ?? "");
-            uint count;
             // Empty text goes as null with length zero. The count comes back unsigned and is cast.
-            int n = (int)fennec_engine_find(h, b.Length == 0 ? null : b, new UIntPtr((uint)b.Length), step, out count);
+            int n = (int)fennec_engine_find(engine, b.Length == 0 ? null : b, new UIntPtr((uint)b.Length), step, out uint count);
             return (n, (int)count);
         }
 
@@ -68,7 +67,7 @@ namespace SolteBex
         public List<Dictionary<string, object>> Semantics()
         {
             if (!Open) return new List<Dictionary<string, object>>();
-            UIntPtr len; IntPtr p = fennec_engine_semantics(h, out len);
+            IntPtr p = fennec_engine_semantics(engine, out UIntPtr len);
             try
             {
                 // The exact byte count is used, so no NUL is looked for.
@@ -85,14 +84,14 @@ namespace SolteBex
         {
             // The focus call's result is ignored. Effects are still gathered, and that gives an
             // empty list when closed.
-            if (Open) fennec_engine_focus(h, id);
+            if (Open) fennec_engine_focus(engine, id);
             return Effects();
         }
 
         public List<Dictionary<string, object>> Effects()
         {
             if (!Open) return new List<Dictionary<string, object>>();
-            UIntPtr len; IntPtr p = fennec_engine_take_effects(h, out len);
+            IntPtr p = fennec_engine_take_effects(engine, out UIntPtr len);
             try
             {
                 string json = Fennec.Utf8(p, (int)len.ToUInt32());
@@ -121,7 +120,7 @@ namespace SolteBex
                     Text = data == null ? IntPtr.Zero : pin.AddrOfPinnedObject(),
                     TextLen = new UIntPtr((uint)(data == null ? 0 : data.Length))
                 };
-                fennec_engine_handle(h, ref input);
+                fennec_engine_handle(engine, ref input);
             }
             finally { if (data != null) pin.Free(); }
             // Effects are taken after the event, so they include what it caused.
@@ -136,15 +135,15 @@ namespace SolteBex
             BitmapData d = b.LockBits(new Rectangle(0, 0, b.Width, b.Height), ImageLockMode.WriteOnly,
                                       PixelFormat.Format32bppPArgb);
             // Only a zero return from the engine counts as drawn.
-            try { return fennec_engine_draw(h, d.Scan0, (uint)b.Width, (uint)b.Height, (uint)d.Stride, 1u) == 0; }
+            try { return fennec_engine_draw(engine, d.Scan0, (uint)b.Width, (uint)b.Height, (uint)d.Stride, 1u) == 0; }
             finally { b.UnlockBits(d); }
         }
 
         public void Dispose()
         {
-            if (Open) fennec_engine_free(h);
+            if (Open) fennec_engine_free(engine);
             // Cleared after freeing, so a second Dispose does nothing.
-            h = IntPtr.Zero;
+            engine = IntPtr.Zero;
         }
     }
 }

@@ -100,11 +100,7 @@ namespace SolteBex
         {
             FindText = text ?? "";
             if (page == null) { FindAt = FindCount = 0; }
-            else
-            {
-                var m = page.Find(FindText, step);
-                FindAt = m.Item1; FindCount = m.Item2;
-            }
+            else (FindAt, FindCount) = page.Find(FindText, step);
             // Only the length of the search text is logged, never the text.
             if (FindText.Length > 0) Fennec.Log($"find: {FindText.Length} letters, step {step}: {FindAt} of {FindCount}");
             Invalidate();
@@ -163,7 +159,7 @@ namespace SolteBex
             // Bounds must be a list of exactly four numbers (x, y, width, height). Anything else
             // gives an empty rectangle at 0,0, a non-number entry counts as 0, and fractions are
             // truncated.
-            var box = n.TryGetValue("bounds", out var b) && b is System.Collections.Generic.List<object> l && l.Count == 4
+            var box = n.TryGetValue("bounds", out var b) && b is List<object> l && l.Count == 4
                 ? l.Select(x => x is double d ? (int)d : 0).ToArray() : new int[4];
             return new Rectangle(box[0], box[1], box[2], box[3]);
         }
@@ -246,7 +242,7 @@ namespace SolteBex
             if (r.Top < 0 || r.Bottom > ClientSize.Height)
             {
                 float keep = 16 * C.Scale;
-                Effects((page?.Input(5u, 0, 0, r.Top < 0 ? r.Top - keep : r.Bottom - ClientSize.Height + keep, 0, 0, null, 0, 0, 0)));
+                Effects(page?.Input(5u, 0, 0, r.Top < 0 ? r.Top - keep : r.Bottom - ClientSize.Height + keep, 0, 0, null, 0, 0, 0));
                 // this node again, where it is now
                 var now = Nodes().FirstOrDefault(x => Fennec.Num(x, "id") == Fennec.Num(n, "id"));
                 if (now != null) r = BoundsOf(now);
@@ -626,7 +622,7 @@ namespace SolteBex
             var asker = page;
             if (asker == null) return;
             uint id = (uint)Fennec.Num(fx, "id");
-            if (SiteName != "fennec-test.pat")
+            if (SiteName != Fennec.ChatSite)
             {
                 // Deliver a refusal so the page doesn't wait the full wait.
                 BeginInvoke((Action)(() => { if (page == asker && !closed) Effects(asker.Input(10 /*head*/, 0, 0, 0, 0, 0, null, 0, id, 404)); }));
@@ -669,27 +665,27 @@ namespace SolteBex
             // Only two-item pairs are kept, and a name or value that isn't a string becomes "".
             var fields = (fx.TryGetValue("fields", out var v) && v is List<object> l ? l : new List<object>())
                 .OfType<List<object>>().Where(p => p.Count == 2)
-                .Select(p => (p[0] as string ?? "", p[1] as string ?? "")).ToList();
+                .Select(p => (Name: p[0] as string ?? "", Value: p[1] as string ?? "")).ToList();
             if (Fennec.Str(fx, "method") == "get")
             {
                 string action = Fennec.Str(fx, "action"); if (action.Length == 0) action = "/";
                 action = action.Split('?')[0].Split('#')[0];
                 if (!action.StartsWith("/", StringComparison.Ordinal)) { Note?.Invoke("That form leads nowhere: " + action); return; }
-                string q = string.Join("&", fields.Select(p => Uri.EscapeDataString(p.Item1) + "=" + Uri.EscapeDataString(p.Item2)));
+                string q = string.Join("&", fields.Select(p => Uri.EscapeDataString(p.Name) + "=" + Uri.EscapeDataString(p.Value)));
                 Navigate("fp://" + SiteName + action + (q.Length > 0 ? "?" + q : ""));
                 return;
             }
             // A form that posts: only the test chat has an endpoint to post
             // to, so any other site says so instead of pretending a send.
-            if (SiteName != "fennec-test.pat")
+            if (SiteName != Fennec.ChatSite)
             { Note?.Invoke("Forms that post on Fennec sites don't send yet, except on the test chat."); return; }
-            string action2 = Fennec.Str(fx, "action"), from = Url;
+            string postAction = Fennec.Str(fx, "action"), from = Url;
             // Two fields with the same name make ToDictionary throw.
-            var posted = fields.ToDictionary(p => p.Item1, p => (object)p.Item2);
+            var posted = fields.ToDictionary(p => p.Name, p => (object)p.Value);
             Note?.Invoke("Sending over Fennec…");
             Task.Run(() =>
             {
-                var got = Fennec.PostForm(action2.Length > 0 ? action2 : "/", posted);
+                var got = Fennec.PostForm(postAction.Length > 0 ? postAction : "/", posted);
                 if (!IsHandleCreated) return;
                 BeginInvoke((Action)(() =>
                 {
@@ -738,7 +734,7 @@ namespace SolteBex
         public bool CanGoForward => at < history.Count - 1;
         public long SignedAt => Current?.SignedAt ?? 0;
         public long SavedAt => Current?.SavedAt ?? 0;
-        public string SiteName => Fennec.Split(Url)?.Item1 ?? "";
+        public string SiteName => Fennec.Split(Url)?.Host ?? "";
         private Entry Current => at >= 0 && at < history.Count ? history[at] : null;
 
         // --- navigation -----------------------------------------------------
@@ -975,7 +971,7 @@ namespace SolteBex
                 else page.Resize(ClientSize.Width, ClientSize.Height);
             }
             if (page == null || FindText.Length == 0) { FindAt = FindCount = 0; }
-            else { var m = page.Find(FindText, 0); FindAt = m.Item1; FindCount = m.Item2; }
+            else (FindAt, FindCount) = page.Find(FindText, 0);
             PageChanged();
             Invalidate();
         }

@@ -30,7 +30,7 @@ sealed class Tab
 	/// Falls back to Loaded when Forward.Named returns null.
 	/// </summary>
 	public string? Shown => Forward.Named(Loaded) ?? Loaded;
-	public bool OnStart => Addresses.HostOf(Source ?? "") == "browser.syteto.invalid";
+	public bool OnStart => Addresses.HostOf(Source ?? "") == Pages.Host;
 	public string FlowFrom = "";
 	public readonly Dictionary<ulong, string?> Navigations = new();
 	public string LastOurs = "";
