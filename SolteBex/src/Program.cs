@@ -1,4 +1,13 @@
-using System;using System.Collections.Generic;using System.Data;using System.Diagnostics;using System.Drawing;using System.IO;using System.IO.Pipes;using System.Runtime.InteropServices;using System.Security.Principal;using System.Text;using System.Text.RegularExpressions;using System.Threading;using System.Windows.Forms;using Microsoft.Web.WebView2.WinForms;using Microsoft.Web.WebView2.Core;using System.Diagnostics.CodeAnalysis;using System.Runtime.Versioning;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Pipes;
+using System.Security.Principal;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using Microsoft.Web.WebView2.WinForms;
+using Microsoft.Web.WebView2.Core;
 using Syteto.Pat;
 namespace SolteBex;
 sealed class Tab
@@ -15,7 +24,7 @@ sealed class Tab
 	/// <summary>
 	/// When Fennec is set, it replaces View as the page control.
 	/// </summary>
-	public System.Windows.Forms.Control Page => Fennec == null ? View : Fennec;
+	public Control Page => Fennec == null ? View : Fennec;
 	public CoreWebView2? Core => View?.CoreWebView2;
 	/// <summary>
 	/// Gives an empty string, never null, until the WebView2 core exists.
