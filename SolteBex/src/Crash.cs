@@ -51,7 +51,7 @@ namespace SolteBex {
             try {
                 if (MessageBox.Show("SolteBex ran into a problem and has to close. " +
                                     "Its details are kept in a file; sending that file to " +
-                                    "Syteto helps fix it.\n\nShow the file?", "SolteBex",
+                                    "Syteto helps fix it.\n\nShow the file?", BrowserForm.AppName,
                                     MessageBoxButtons.YesNo, MessageBoxIcon.Error) == DialogResult.Yes)
                     Process.Start("explorer.exe", "/select,\"" + LogFile + "\"");
             } catch (Exception) { }

@@ -34,9 +34,9 @@ namespace Syteto.Pat
             string scheme = Scheme(uri);
             if (scheme == "pb") return LinkAction.Block;
 
-            string own = Addresses.Engine(uri);
+            string engine = Addresses.Engine(uri);
             // Engine always yields http(s), so the recursive call goes no further than one level.
-            if (own != null) return Navigation(own, inFlow, redirect, backForward, person);
+            if (engine != null) return Navigation(engine, inFlow, redirect, backForward, person);
 
             if (scheme != "http" && scheme != "https") return NotWeb(scheme, person);
 
@@ -65,8 +65,8 @@ namespace Syteto.Pat
             if (!person) return LinkAction.Block;
             if (string.IsNullOrEmpty(uri)) return inFlow ? LinkAction.HereInFlow : LinkAction.Here; // a blank window.open()
 
-            string own = Addresses.Engine(uri);
-            if (own != null) uri = own;
+            string engine = Addresses.Engine(uri);
+            if (engine != null) uri = engine;
 
             string scheme = Scheme(uri);
             if (scheme == "pb") return LinkAction.Block;

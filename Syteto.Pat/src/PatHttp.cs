@@ -56,9 +56,9 @@ namespace Syteto.Pat {
       var first = head[0].Split(' ');
       var response = new Response { Status = int.Parse(first[1], CultureInfo.InvariantCulture) };
       foreach (var line in head.Skip(1)) { var colon = line.IndexOf(':'); if (colon > 0) response.Headers[line.Substring(0, colon).Trim()] = line.Substring(colon + 1).Trim(); }
-      var body = new MemoryStream(); string v;
+      var body = new MemoryStream();
       // Chunked framing wins over any Content-Length field.
-      if (response.Headers.TryGetValue("Transfer-Encoding", out v) && v.IndexOf("chunked", StringComparison.OrdinalIgnoreCase) >= 0) {
+      if (response.Headers.TryGetValue("Transfer-Encoding", out string v) && v.IndexOf("chunked", StringComparison.OrdinalIgnoreCase) >= 0) {
         int at = split;
         while (true) {
           int eol = IndexOf(raw, at);
@@ -72,10 +72,9 @@ namespace Syteto.Pat {
           body.Write(raw, at, size); at += size + 2;
         }
       } else {
-        int length; string cl;
         // Without Content-Length the body is everything after the head. Bytes past a given length
         // are dropped.
-        length = response.Headers.TryGetValue("Content-Length", out cl) ? int.Parse(cl, CultureInfo.InvariantCulture) : raw.Length - split;
+        int length = response.Headers.TryGetValue("Content-Length", out string cl) ? int.Parse(cl, CultureInfo.InvariantCulture) : raw.Length - split;
         if (split + length > raw.Length) throw new IOException("short body");
         body.Write(raw, split, length);
       }

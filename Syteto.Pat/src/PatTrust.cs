@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.X509;
 
 namespace Syteto.Pat
@@ -12,7 +13,7 @@ namespace Syteto.Pat
 	public sealed class PatTrust
 	{
 		private readonly List<X509Certificate> roots;
-		public PatTrust(params string[] rootPems) { roots = rootPems.Select(pem => Read(pem)).ToList(); }
+		public PatTrust(params string[] rootPems) { roots = rootPems.Select(Read).ToList(); }
 
 		public static X509Certificate Read(string pem)
 		{
@@ -34,15 +35,15 @@ namespace Syteto.Pat
 				X509Certificate leaf = chain[0];
 				if (!leaf.IsValid(moment)) return false;
 				IList<IList<object>> sans = leaf.GetSubjectAlternativeNames();
-				// Tag 2 is a DNS name entry. The match is exact and case-insensitive, so a
+				// Only DNS name entries count. The match is exact and case-insensitive, so a
 				// wildcard SAN never matches.
 				if (sans == null || !sans.Any(san => san.Count == 2 &&
-						Convert.ToInt32(san[0]) == 2 &&
+						Convert.ToInt32(san[0]) == GeneralName.DnsName &&
 						string.Equals(san[1] as string, name, StringComparison.OrdinalIgnoreCase)))
 					return false;
 				// Build the path: the .pem's own chain, then the host zone's
 				// declared trusted CAs.
-				foreach (X509Certificate candidate in chain.Skip(1).Concat((zone != null ? zone.Cas : null) ?? new List<X509Certificate>()))
+				foreach (X509Certificate candidate in chain.Skip(1).Concat(zone?.Cas ?? new List<X509Certificate>()))
 				{
 					// The candidate must have signed the leaf. A signature mismatch throws, and
 					// the next candidate is tried.

@@ -59,20 +59,20 @@ namespace Syteto.Pat
                 {
                     lock (ownGate)
                     {
-                        var o0 = own;
-                        if (o0 != null && !o0.Dead)
+                        var o = own;
+                        if (o != null && !o.Dead)
                         {
-                            PtlsStream f0 = null;
-                            try { f0 = o0.Open(head); } catch (IOException) { }
-                            if (f0 != null) { return (o0, f0, false); }
+                            PtlsStream f = null;
+                            try { f = o.Open(head); } catch (IOException) { }
+                            if (f != null) { return (o, f, false); }
                         }
                         // This connection is made without an early request, so the head goes out
                         // through Open.
-                        var o = New().session;
-                        if (o0 != null) lock (replaced) replaced.Add(o0);
-                        own = o;
-                        var f = o.Open(head);
-                        if (f != null) { return (o, f, false); }
+                        var n = New().session;
+                        if (o != null) lock (replaced) replaced.Add(o);
+                        own = n;
+                        var s = n.Open(head);
+                        if (s != null) { return (n, s, false); }
                     }
                 }
                 catch (IOException) { } catch (SocketException) { }
