@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading.Tasks;
 using System.Security.Cryptography.X509Certificates;
@@ -149,7 +148,7 @@ namespace Syteto.Pat
 									// 120000 ms bounds each read or write on the bridged stream to
 									// two minutes.
 									tls.ReadTimeout = tls.WriteTimeout = 120000;
-									Ptls.Bridge(tls, host, Gateways, true, null);
+									Ptls.Bridge(tls, host, Gateways);
 								}
 								return;
 							}
@@ -182,8 +181,8 @@ namespace Syteto.Pat
 						if (zones.Record(host) == null) { await Reply(stream, 502, "Bad Gateway").ConfigureAwait(false); return; }
 						// The head is rebuilt with its blank line, followed by any bytes already
 						// read past it, and handed to the bridge as the start of the request.
-						byte[] look = Encoding.GetEncoding("ISO-8859-1").GetBytes(text + "\r\n\r\n").Concat(rest).ToArray();
-						Ptls.Bridge(stream, host, Gateways, false, look);
+						byte[] start = Encoding.GetEncoding("ISO-8859-1").GetBytes(text + "\r\n\r\n").Concat(rest).ToArray();
+						Ptls.Bridge(stream, host, Gateways, false, start);
 						return;
 					}
 					await Reply(stream, 403, "Forbidden").ConfigureAwait(false);
@@ -220,8 +219,8 @@ namespace Syteto.Pat
 		}
 		private static async Task Reply(Stream stream, int code, string text)
 		{
-			byte[] body = Encoding.ASCII.GetBytes(string.Format("HTTP/1.1 {0} {1}\r\nContent-Length: 0\r\nConnection: close\r\n\r\n", code, text));
-			await stream.WriteAsync(body, 0, body.Length).ConfigureAwait(false);
+			byte[] response = Encoding.ASCII.GetBytes(string.Format("HTTP/1.1 {0} {1}\r\nContent-Length: 0\r\nConnection: close\r\n\r\n", code, text));
+			await stream.WriteAsync(response, 0, response.Length).ConfigureAwait(false);
 		}
 		private static async Task Copy(Stream from, Stream to, Socket toSocket)
 		{

@@ -106,7 +106,7 @@ namespace Syteto.Pat
             public byte[] Open(byte[] ad, byte[] sealedData)
             {
                 try { return Run(false, ad, sealedData); }
-                catch (Org.BouncyCastle.Crypto.InvalidCipherTextException)
+                catch (InvalidCipherTextException)
                 { throw new PtlsException("a PTLS record didn't decrypt"); }
             }
         }
@@ -137,9 +137,9 @@ namespace Syteto.Pat
                 // Before the first MixKey there is no key, so the payload travels in the clear but
                 // is still hashed. Once a key exists, the current H is the associated data, which
                 // binds every record to the transcript so far.
-                var session = C != null ? C.Seal(H, plain) : plain;
-                MixHash(session);
-                return session;
+                var ciphertext = C != null ? C.Seal(H, plain) : plain;
+                MixHash(ciphertext);
+                return ciphertext;
             }
             public byte[] DecryptAndHash(byte[] data)
             {
@@ -192,9 +192,9 @@ namespace Syteto.Pat
                 // key can derive the key that produces that tag, because it chains from the es
                 // step.
                 if (msg2.Length < 48) throw new PtlsException("PTLS handshake reply too short");
-                var reply = msg2.Take(32).ToArray();  // e
-                s.MixHash(reply);
-                s.MixKey(Dh(e, reply));               // ee
+                var theirs = msg2.Take(32).ToArray(); // e
+                s.MixHash(theirs);
+                s.MixKey(Dh(e, theirs));              // ee
                 byte[] proven;
                 try { proven = s.DecryptAndHash(msg2.Skip(32).ToArray()); }
                 catch (PtlsException) { throw new PtlsException("the gateway didn't prove its key"); }
@@ -384,7 +384,7 @@ namespace Syteto.Pat
                     Exchange ex;
                     // The body delegate reads from the same reader as Head. It must run to
                     // completion before the next request's head is read.
-                    try { ex = Exchange2(gateways, r, name, sink => body(sink)); }
+                    try { ex = Exchange2(gateways, r, name, body); }
                     catch (Exception e) when (e is IOException || e is SocketException) { Status(engine, 502); return; }
                     // Only a 101 answering a request that asked to upgrade hands the connection
                     // over. After that the loop never resumes.
@@ -446,12 +446,12 @@ namespace Syteto.Pat
             // budget.
             for (var attempt = 0; attempt < 3; attempt++)
             {
-                var (session, st, redone) = gateways.Stream(early, id => Head2(id, fields), promisesBytes);
+                var (session, st, fresh) = gateways.Stream(early, id => Head2(id, fields), promisesBytes);
                 try
                 {
                     // An upgrade keeps its stream open without END, so Switch can carry bytes both
                     // ways.
-                    if (!redone && r.Upgrade == null)
+                    if (!fresh && r.Upgrade == null)
                     {
                         var stopped = false;
                         // When the gateway resets the stream mid-body while the session lives, the

@@ -127,19 +127,19 @@ namespace Syteto.Pat
             {
                 Thread.Sleep(10000);
                 lock (replaced) foreach (var r in replaced.Where(r => !r.Busy).ToList()) { replaced.Remove(r); r.Dispose(); }
-                foreach (var own in new[] { false, true })
+                foreach (var isOwn in new[] { false, true })
                 {
                     // Each of the two connections is checked every 10 seconds.
-                    var cur = own ? this.own : this.current;
+                    var cur = isOwn ? own : current;
                     if (cur == null || cur.Dead) continue;
                     var now = DateTime.UtcNow;
                     // Idle means no open streams and no Finished for 30 seconds on the own
                     // connection, or 300 on the ordinary one. A connection never used counts from
                     // its creation.
-                    if (!cur.Busy && now - cur.Used > TimeSpan.FromSeconds(own ? OwnIdleSeconds : IdleSeconds))
+                    if (!cur.Busy && now - cur.Used > TimeSpan.FromSeconds(isOwn ? OwnIdleSeconds : IdleSeconds))
                     {
                         // idle too long: let it go
-                        if (own) lock (ownGate) { if (this.own == cur) this.own = null; }
+                        if (isOwn) lock (ownGate) { if (own == cur) own = null; }
                         else lock (gate) { if (current == cur) current = null; }
                         // The field is cleared only if it still holds this session, so a
                         // replacement made meanwhile is kept.
@@ -151,8 +151,8 @@ namespace Syteto.Pat
                     {
                         // After 30 quiet seconds in either direction, a Ping with 8 random bytes
                         // goes out on id 0. The gateway's echo refreshes LastIn.
-                        var n = new byte[8]; rnd.NextBytes(n);
-                        try { cur.Write(Ptls.Frame2(Ptls.Ping, 0, n)); }
+                        var probe = new byte[8]; rnd.NextBytes(probe);
+                        try { cur.Write(Ptls.Frame2(Ptls.Ping, 0, probe)); }
                         catch (IOException) { }
                     }
                 }

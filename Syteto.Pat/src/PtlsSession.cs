@@ -58,13 +58,13 @@ namespace Syteto.Pat
         {
             // The key id is used twice: after "PTLS/1" as the prologue bound into the handshake,
             // and in clear in the hello.
-            var prologue = Ptls.KeyId(gatewayKey);
-            var (msg1, resume) = Ptls.NkInitiate(Encoding.ASCII.GetBytes("PTLS/1").Concat(prologue).ToArray(), gatewayKey);
+            var keyId = Ptls.KeyId(gatewayKey);
+            var (msg1, resume) = Ptls.NkInitiate(Encoding.ASCII.GetBytes("PTLS/1").Concat(keyId).ToArray(), gatewayKey);
             var stream = client.GetStream();
             // Hello layout: "PTLS", version byte 1, key id, the two-byte big-endian length of
             // msg1, then msg1. A 300-byte msg1 gives the length bytes 0x01 0x2C.
             var hello = Encoding.ASCII.GetBytes("PTLS").Concat(new byte[] { 1 })
-                .Concat(prologue).Concat(new[] { (byte)(msg1.Length >> 8), (byte)msg1.Length }).Concat(msg1).ToArray();
+                .Concat(keyId).Concat(new[] { (byte)(msg1.Length >> 8), (byte)msg1.Length }).Concat(msg1).ToArray();
             stream.Write(hello, 0, hello.Length);
             var lenb = new byte[2];
             ReadExactly(stream, lenb);

@@ -195,7 +195,7 @@ namespace Syteto.Pat
         // begin a handshake whose first message may carry the request, on stream 1
         public static (PtlsSession2 session, PtlsStream stream) Handshake(TcpClient client, byte[] gatewayKey, EarlyRequest early)
         {
-            var prologue = Ptls.KeyId(gatewayKey);
+            var keyId = Ptls.KeyId(gatewayKey);
             byte[] payload = Empty;
             if (early != null)
             {
@@ -205,16 +205,16 @@ namespace Syteto.Pat
                     new KeyValuePair<string, string>(":path", early.Path) };
                 fields.AddRange(early.Headers);
                 var head = Ptls.Head2(1, fields);
-                var body = Ptls.Frame2(Ptls.End, 1);
+                var end = Ptls.Frame2(Ptls.End, 1);
                 // The early payload is two length-prefixed frames for stream 1: the head, then an
                 // end frame, so this request carries no body.
-                payload = U16(head.Length).Concat(head).Concat(U16(body.Length)).Concat(body).ToArray();
+                payload = U16(head.Length).Concat(head).Concat(U16(end.Length)).Concat(end).ToArray();
             }
-            var (msg1, resume) = Ptls.NkInitiate(Encoding.ASCII.GetBytes("PTLS/2").Concat(prologue).ToArray(),
+            var (msg1, resume) = Ptls.NkInitiate(Encoding.ASCII.GetBytes("PTLS/2").Concat(keyId).ToArray(),
                 gatewayKey, payload);
             var stream = client.GetStream();
             var hello = Encoding.ASCII.GetBytes("PTLS").Concat(new byte[] { 2 })
-                .Concat(prologue).Concat(U16(msg1.Length)).Concat(msg1).ToArray();
+                .Concat(keyId).Concat(U16(msg1.Length)).Concat(msg1).ToArray();
             stream.Write(hello, 0, hello.Length);
 
             var lenb = new byte[2];
