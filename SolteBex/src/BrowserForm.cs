@@ -370,7 +370,7 @@ namespace SolteBex
             CoreWebView2 core = tab.Core;
             core.Settings.AreDevToolsEnabled = false;
             // Sites see this browser's name and version after the engine's own user agent.
-            core.Settings.UserAgent += " SolteBex/" + Version;
+            core.Settings.UserAgent += " " + AppName + "/" + Version;
             core.Profile.PreferredColorScheme = CoreWebView2PreferredColorScheme.Dark;
 
             // The browser's own pages are answered from memory by OnOwnPage and never reach the
@@ -632,7 +632,7 @@ namespace SolteBex
             if (path == "/start")
                 body = Encoding.UTF8.GetBytes(WithFennecSites(Pages.Start(
                     Store.Bookmarks.Select(b => new KeyValuePair<string, string>(b.Url, b.Title)),
-                    Zones.Zone?.Sites, Zones.LastChecked == DateTime.MinValue ? (DateTime?)null : Zones.LastChecked.ToLocalTime(),
+                    Zones.Zone?.Sites, Zones.LastChecked == DateTime.MinValue ? null : Zones.LastChecked.ToLocalTime(),
                     Store.Update != null && Updates.IsNewer(Store.Update.Version, Version) ? Store.Update : null)));
             else if (path.StartsWith("/assets/", StringComparison.Ordinal) && !path.Contains(".."))
             {
@@ -819,14 +819,14 @@ namespace SolteBex
             var deferral = e.GetDeferral();
             try
             {
-                var t = await NewTab(null, true, tab, true);
-                if (t == null) return;
-                t.InFlow = action == LinkAction.HereInFlow;
+                var popup = await NewTab(null, true, tab, true);
+                if (popup == null) return;
+                popup.InFlow = action == LinkAction.HereInFlow;
                 // A popup opened from inside a flow keeps that flow's origin; otherwise the
                 // opener's Syteto site becomes the origin.
-                if (t.InFlow) t.FlowFrom = tab.InFlow ? tab.FlowFrom : tab.LastOurs;
-                t.LastOurs = tab.LastOurs;
-                e.NewWindow = t.Core;
+                if (popup.InFlow) popup.FlowFrom = tab.InFlow ? tab.FlowFrom : tab.LastOurs;
+                popup.LastOurs = tab.LastOurs;
+                e.NewWindow = popup.Core;
                 e.Handled = true;
             }
             finally { deferral.Complete(); }

@@ -116,7 +116,7 @@ namespace SolteBex {
         static Control Empty(string title, string text) {
             return new FlowLayoutPanel {
                 Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, Padding = P(24, 32, 24, 24), BackColor = C.Void,
-                Controls = { Text(title, C.Ink, 17, FontStyle.Regular), Text(text, C.Muted, 14, FontStyle.Regular) }
+                Controls = { Text(title, C.Ink, 17), Text(text, C.Muted) }
             };
         }
 
@@ -145,12 +145,12 @@ namespace SolteBex {
                 Padding = P(24, 20, 24, 20), BackColor = C.Void
             };
 
-            Label Heading(string text) { Label l = Text(text, C.Subtle, 13, FontStyle.Regular); l.Margin = P(0, 14, 0, 6); return l; }
+            Label Heading(string text) { Label l = Text(text, C.Subtle, 13); l.Margin = P(0, 14, 0, 6); return l; }
 
             body.Controls.Add(Heading("The Syteto web"));
-            Label status = Text(ZoneText(owner), C.Ink, 14, FontStyle.Regular);
+            Label status = Text(ZoneText(owner), C.Ink);
             body.Controls.Add(status);
-            Button check = Flat("Check now", false);
+            Button check = Flat("Check now");
             check.Margin = P(0, 10, 0, 0);
             // The button stays disabled while Refresh runs on the thread pool, so checks can't
             // overlap. After the await the code is back on the UI thread. If the dialog closed
@@ -177,14 +177,14 @@ namespace SolteBex {
             // The setting changes as soon as the box is ticked, not when the dialog closes.
             fennec.CheckedChanged += delegate { Fennec.On = fennec.Checked; };
             body.Controls.Add(fennec);
-            Label fennecStatus = Text("Reading the names…", C.Muted, 14, FontStyle.Regular);
+            Label fennecStatus = Text("Reading the names…", C.Muted);
             body.Controls.Add(fennecStatus);
             // The status is read off the UI thread and handed back through BeginInvoke, unless the
             // dialog is already disposed.
-            f.Load += delegate { Task.Run<string>(delegate { return Fennec.Status(); }).ContinueWith(delegate(Task<string> t) { if (!f.IsDisposed) f.BeginInvoke((Action) delegate { fennecStatus.Text = t.Result; }); }); };
+            f.Load += delegate { Task.Run(delegate { return Fennec.Status(); }).ContinueWith(delegate(Task<string> t) { if (!f.IsDisposed) f.BeginInvoke((Action) delegate { fennecStatus.Text = t.Result; }); }); };
 
             body.Controls.Add(Heading("Browsing data"));
-            Button clear = Flat("Clear history, cookies and site data", false);
+            Button clear = Flat("Clear history, cookies and site data");
             clear.Click += delegate {
                 // Cancel is the default, so Enter alone never clears anything. OK clears both the
                 // web view's data and the stored history.
@@ -196,7 +196,7 @@ namespace SolteBex {
             };
             body.Controls.Add(clear);
 
-            Label version = Text(BrowserForm.AppName + " " + BrowserForm.Version, C.Subtle, 12, FontStyle.Regular);
+            Label version = Text(BrowserForm.AppName + " " + BrowserForm.Version, C.Subtle, 12);
             version.Margin = P(0, 28, 0, 0);
             body.Controls.Add(version);
 
@@ -215,20 +215,20 @@ namespace SolteBex {
             using (var s = C.Resource("app.ico"))
             using (var icon = new Icon(s, C.S(64), C.S(64)))
                 body.Controls.Add(new PictureBox { Image = icon.ToBitmap(), SizeMode = PictureBoxSizeMode.Zoom, Size = new Size(C.S(64), C.S(64)), Margin = P(0, 0, 0, 12) });
-            body.Controls.Add(Text("SolteBex", C.Ink, 20, FontStyle.Regular));
-            body.Controls.Add(Text("Version " + BrowserForm.Version, C.Subtle, 13, FontStyle.Regular));
+            body.Controls.Add(Text(BrowserForm.AppName, C.Ink, 20));
+            body.Controls.Add(Text("Version " + BrowserForm.Version, C.Subtle, 13));
             List<string> endings = PatNames.Endings().Select(delegate(string e) { return "." + e; }).ToList();
             // Endings a, b, c read ".a, .b and .c". A single ending stands alone.
             string list = endings.Count == 1 ? endings[0] : string.Join(", ", endings.Take(endings.Count - 1)) + " and " + endings.Last();
             Label desc = Text("Opens domains on the Syteto web: " + list + ". Every other link opens in your usual browser.",
-                              C.Muted, 14, FontStyle.Regular);
+                              C.Muted);
             desc.Margin = P(0, 12, 0, 0);
             body.Controls.Add(desc);
-            LinkLabel site = new LinkLabel { Text = "homepage.example", AutoSize = true, LinkColor = C.Accent, ActiveLinkColor = C.Ink, Font = C.Font(14, FontStyle.Regular), Margin = P(0, 10, 0, 0) };
+            LinkLabel site = new LinkLabel { Text = "homepage.example", AutoSize = true, LinkColor = C.Accent, ActiveLinkColor = C.Ink, Font = C.Font(14), Margin = P(0, 10, 0, 0) };
             site.LinkClicked += delegate { Shell.OpenOutside("https://homepage.example/"); };
             body.Controls.Add(site);
             Label credits = Text("Chakra Petch: copyright 2018 The Chakra Petch Project Authors. Cormorant: copyright 2015 the Cormorant Project Authors. Both under the SIL Open Font License 1.1.",
-                                 C.Subtle, 12, FontStyle.Regular);
+                                 C.Subtle, 12);
             credits.Margin = P(0, 18, 0, 0);
             body.Controls.Add(credits);
             f.Controls.Add(body);
@@ -274,7 +274,7 @@ namespace SolteBex {
                 }).ToList();
 
                 FlowLayoutPanel bar = Bar();
-                Button clear = Flat("Clear history", false);
+                Button clear = Flat("Clear history");
                 clear.Click += delegate { owner.Store.ClearHistory(); show(); };
                 bar.Controls.Add(clear);
 

@@ -287,7 +287,7 @@ namespace SolteBex
         {
             // Before Start nothing was imported, so there is nothing to export.
             if (!started) return;
-            UIntPtr len; IntPtr p = fennec_relays_export(out len);
+            IntPtr p = fennec_relays_export(out UIntPtr len);
             // The buffer is freed with the length the export reported.
             try { if (p != IntPtr.Zero) { byte[] b = new byte[(int)len.ToUInt32()]; Marshal.Copy(p, b, 0, b.Length); Write("relays.bin", b); } }
             finally { fennec_free_bytes(p, len); }
@@ -470,10 +470,9 @@ namespace SolteBex
         public static string[] Sites()
         {
             Start();
-            object v;
             // A missing or non-list "sites" gives an empty list, and entries that aren't strings
             // are dropped.
-            List<object> listed = Answer(fennec_sites()).TryGetValue("sites", out v) ? v as List<object> : null;
+            List<object> listed = Answer(fennec_sites()).TryGetValue("sites", out object v) ? v as List<object> : null;
             return Known = (listed ?? new List<object>()).OfType<string>().ToArray();
         }
 
@@ -482,8 +481,7 @@ namespace SolteBex
         {
             Start();
             byte[] store = Read("zone.bin");
-            object v;
-            Dictionary<string, object> zone = Answer(fennec_zone(store, Len(store))).TryGetValue("zone", out v)
+            Dictionary<string, object> zone = Answer(fennec_zone(store, Len(store))).TryGetValue("zone", out object v)
                 ? v as Dictionary<string, object> : null;
             if (zone == null) return "The names couldn't be read.";
             string age = Str(zone, "age_text");
@@ -508,7 +506,7 @@ namespace SolteBex
             string host = (cut < 0 ? body : body.Substring(0, cut)).ToLowerInvariant().TrimEnd('.');
             string path = cut < 0 ? "/" : body.Substring(cut);
             if (!path.StartsWith("/", StringComparison.Ordinal)) path = "/" + path;
-            return host.Length == 0 ? ((string, string)?)null : (host, path);
+            return host.Length == 0 ? null : (host, path);
         }
 
         public static string Normal(string url)

@@ -59,8 +59,8 @@ namespace SolteBex
             if (!Open) return (0, 0);
             byte[] b = Encoding.UTF8.GetBytes(text ?? "");
             // Empty text goes as null with length zero. The count comes back unsigned and is cast.
-            int n = (int)fennec_engine_find(engine, b.Length == 0 ? null : b, new UIntPtr((uint)b.Length), step, out uint count);
-            return (n, (int)count);
+            int at = (int)fennec_engine_find(engine, b.Length == 0 ? null : b, new UIntPtr((uint)b.Length), step, out uint count);
+            return (at, (int)count);
         }
 
         /// <summary>The page's semantics nodes, as the engine lists them.</summary>

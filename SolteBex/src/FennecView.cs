@@ -72,8 +72,8 @@ namespace SolteBex
             BackColor = C.Void;
             TabStop = true;
             AccessibleName = "Fennec page";
-            problemTitle.Font = C.Font(22f, FontStyle.Regular);
-            problemText.Font = C.Font(14f, FontStyle.Regular);
+            problemTitle.Font = C.Font(22f);
+            problemText.Font = C.Font(14f);
             retry.Font = C.Font(14f, FontStyle.Bold);
             retry.FlatAppearance.BorderSize = 0;
             retry.Click += (s, e) => Reload();
@@ -242,7 +242,7 @@ namespace SolteBex
             if (r.Top < 0 || r.Bottom > ClientSize.Height)
             {
                 float keep = 16 * C.Scale;
-                Effects(page?.Input(5u, 0, 0, r.Top < 0 ? r.Top - keep : r.Bottom - ClientSize.Height + keep, 0, 0, null, 0, 0, 0));
+                Effects(page?.Input(5, 0, 0, r.Top < 0 ? r.Top - keep : r.Bottom - ClientSize.Height + keep, 0, 0, null, 0, 0, 0));
                 // this node again, where it is now
                 var now = Nodes().FirstOrDefault(x => Fennec.Num(x, "id") == Fennec.Num(n, "id"));
                 if (now != null) r = BoundsOf(now);
@@ -404,7 +404,7 @@ namespace SolteBex
                 int i = all.FindIndex(n => Flag(n, "focused"));
                 // With no node focused, the page itself is focused only if the control has the
                 // keyboard focus.
-                return i >= 0 ? GetChild(i) : (view.Focused ? (AccessibleObject)this : null);
+                return i >= 0 ? GetChild(i) : (view.Focused ? this : null);
             }
         }
 
@@ -434,11 +434,11 @@ namespace SolteBex
             public int[] GetRuntimeId() => null;
             public IRawElementProviderFragment Navigate(NavigateDirection to)
             {
-                int n = view.Nodes().Count;
-                if (n == 0) return null;
+                int count = view.Nodes().Count;
+                if (count == 0) return null;
                 // The nodes are a flat list under the page, so first and last child are its ends.
                 if (to == NavigateDirection.FirstChild) return new NodeProvider(view, this, 0);
-                if (to == NavigateDirection.LastChild) return new NodeProvider(view, this, n - 1);
+                if (to == NavigateDirection.LastChild) return new NodeProvider(view, this, count - 1);
                 return null;
             }
             public void SetFocus() => view.Focus();
@@ -454,7 +454,7 @@ namespace SolteBex
             public IRawElementProviderFragment GetFocus()
             {
                 int i = view.Nodes().FindIndex(n => Flag(n, "focused"));
-                return i >= 0 ? new NodeProvider(view, this, i) : (IRawElementProviderFragment)null;
+                return i >= 0 ? new NodeProvider(view, this, i) : null;
             }
         }
         private sealed class NodeProvider : IRawElementProviderSimple, IRawElementProviderFragment, IInvokeProvider, IValueProvider, IToggleProvider
@@ -547,11 +547,11 @@ namespace SolteBex
             public int[] GetRuntimeId() => new[] { 3 /*RuntimeIdBase*/, index };
             public IRawElementProviderFragment Navigate(NavigateDirection to)
             {
-                int n = view.Nodes().Count;
+                int count = view.Nodes().Count;
                 switch (to)
                 {
                     case NavigateDirection.Parent: return root;
-                    case NavigateDirection.NextSibling: return index + 1 < n ? new NodeProvider(view, root, index + 1) : null;
+                    case NavigateDirection.NextSibling: return index + 1 < count ? new NodeProvider(view, root, index + 1) : null;
                     case NavigateDirection.PreviousSibling: return index > 0 ? new NodeProvider(view, root, index - 1) : null;
                     default: return null;
                 }

@@ -36,21 +36,21 @@ namespace SolteBex
         private static byte[] Make()
         {
             var random = new SecureRandom();
-            var keys = new RsaKeyPairGenerator();
-            keys.Init(new KeyGenerationParameters(random, 2048));
-            AsymmetricCipherKeyPair pair = keys.GenerateKeyPair();
+            var keyGenerator = new RsaKeyPairGenerator();
+            keyGenerator.Init(new KeyGenerationParameters(random, 2048));
+            AsymmetricCipherKeyPair pair = keyGenerator.GenerateKeyPair();
 
             var name = new X509Name("CN=SolteBex on this computer");
-            var g = new X509V3CertificateGenerator();
-            g.SetSerialNumber(new BigInteger(64, random));
-            g.SetIssuerDN(name);
-            g.SetSubjectDN(name);
-            g.SetNotBefore(DateTime.UtcNow.AddDays(-1));
-            g.SetNotAfter(DateTime.UtcNow.AddYears(10));
-            g.SetPublicKey(pair.Public);
-            g.AddExtension(X509Extensions.SubjectAlternativeName, false,
+            var generator = new X509V3CertificateGenerator();
+            generator.SetSerialNumber(new BigInteger(64, random));
+            generator.SetIssuerDN(name);
+            generator.SetSubjectDN(name);
+            generator.SetNotBefore(DateTime.UtcNow.AddDays(-1));
+            generator.SetNotAfter(DateTime.UtcNow.AddYears(10));
+            generator.SetPublicKey(pair.Public);
+            generator.AddExtension(X509Extensions.SubjectAlternativeName, false,
                 new GeneralNames(PatNames.Endings().Select(e => new GeneralName(GeneralName.DnsName, "*." + e)).ToArray()));
-            var cert = g.Generate(new Asn1SignatureFactory("SHA256WITHRSA", pair.Private, random));
+            var cert = generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", pair.Private, random));
 
             var store = new Pkcs12StoreBuilder().Build();
             store.SetKeyEntry("local", new AsymmetricKeyEntry(pair.Private), new[] { new X509CertificateEntry(cert) });

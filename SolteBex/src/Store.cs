@@ -49,8 +49,8 @@ namespace SolteBex
                 .Select(b => new Bookmark { Url = b.Str("url"), Title = b.Str("title") ?? "" }).Where(b => b.Url != null).ToList();
             History = o.List("history").OfType<Dictionary<string, object>>()
                 .Select(v => new Visit { Url = v.Str("url"), Title = v.Str("title") ?? "", At = (long)Num(v, "at") }).Where(v => v.Url != null).ToList();
-            if (o.TryGetValue("update", out object u) && u is Dictionary<string, object> n && n.Str("version") != null && n.Str("url") != null)
-                Update = new Updates.Newer { Version = n.Str("version"), Url = n.Str("url") };
+            if (o.TryGetValue("update", out object u) && u is Dictionary<string, object> update && update.Str("version") != null && update.Str("url") != null)
+                Update = new Updates.Newer { Version = update.Str("version"), Url = update.Str("url") };
             if (o.ContainsKey("updateChecked"))
                 UpdateChecked = DateTimeOffset.FromUnixTimeMilliseconds((long)Num(o, "updateChecked")).UtcDateTime;
         }
